@@ -1,0 +1,10 @@
+namespace Priridex
+{
+    /// <summary>
+    /// The two player product kinds.
+    /// </summary>
+    public enum AppType
+    {
+        Captiv8, evveLor
+    }
+}

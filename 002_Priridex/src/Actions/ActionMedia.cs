@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using Priridex.FileHandling;
+using Priridex.Logging;
+using Priridex.MediaCaching;
+using Priridex.Settings;
+
+namespace Priridex.Actions
+{
+	/// <summary>
+	/// Download encrypted media programs
+	/// </summary>
+	public class ActionMedia : ActionDownload
+	{
+		public ActionMedia()
+		{
+			Encryption = String.Empty;
+		}
+
+		public bool Run()
+		{
+			LogManager.Log(LoggingLevel.WARNING, "Processing download of media file '" + Filename + "'");
+
+			bool result = this.DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.MAXBITRATE), 1);
+
+			if (result)
+			{
+				result = OptCheck();
+				if (result)
+				{
+					if (String.IsNullOrEmpty(FilePath))
+					{
+						this.FilePath = Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.MEDIA_DIR)) + "\\";
+					}
+
+					result = MoveFile(3, 1);
+					if (!result)
+					{
+						MediaCacheManager.CreateCacheEntry(this, FilePath);
+						result = true; // Better luck next time!
+					}
+				}
+			}
+
+			RemoveTempDirectory();
+
+			if (result)
+			{
+				result = this.SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MAXBITRATE), 1);
+			}
+
+			if (result)
+			{
+				LogManager.Log(LoggingLevel.WARNING, "Successfully downloaded media file '" + Filename + "'");
+			}
+			else
+			{
+				LogManager.Log(LoggingLevel.CRITICAL, "Download failed for media file '" + Filename + "'");
+			}
+
+			return (result && !Cancelled);
+		}
+
+		public bool OptCheck()
+		{
+			bool result = true;
+
+			FileInfo fi = new FileInfo(Path.Combine(TempPath, Filename));
+
+			if (fi.Extension.Equals(".OPT", StringComparison.InvariantCultureIgnoreCase))
+			{
+				result = TagOptFile(fi.FullName);
+				if (!result)
+				{
+					LogManager.Log(LoggingLevel.CRITICAL, "Could not tag OPT file");
+					if (fi.Exists)
+						fi.Delete();
+				}
+			}
+
+			return (result && !Cancelled);
+		}
+
+		private bool TagOptFile(String optFile)
+		{
+			bool result = false;
+			if (!Cancelled)
+			{
+				if (String.IsNullOrEmpty(Encryption))
+				{
+					Encryption = SettingsManager.Settings.GetString(ConfigProperties.ACCESSKEY);
+				}
+
+				result = OptFileHandler.TagFile(optFile, Encryption);
+				if (!Encryption.Equals(SettingsManager.Settings.GetString(ConfigProperties.ACCESSKEY)) || Encryption == null)
+				{
+					SettingsManager.Settings.SetProperty(ConfigProperties.ACCESSKEY, Encryption);
+					LogManager.Log(LoggingLevel.WARNING, "File '" + optFile + "' changed ecryption ID");
+				}
+			}
+			return (result && !Cancelled);
+		}
+
+		public string Encryption { get; set; }
+	}
+}

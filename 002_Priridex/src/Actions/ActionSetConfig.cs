@@ -1,0 +1,43 @@
+using System;
+using System.Windows.Forms;
+
+using Priridex.Logging;
+using Priridex.Transports;
+using Priridex.Settings;
+
+namespace Priridex.Actions
+{
+    public class ActionSetConfig : Action
+    {
+
+        public ActionSetConfig()
+            : base()
+        {
+            this.KeyName = string.Empty;
+            this.ValueName = string.Empty;
+            this.ValueData = string.Empty;
+        }
+
+        public string KeyName { get; set; }
+        public string ValueName { get; set; }
+        public string ValueData { get; set; }
+
+        public bool Run()
+        {
+            LogManager.Log(LoggingLevel.Info, string.Format(LogMessages.SettingChangeProcessing, ValueName, ValueData));
+
+            bool success = false;
+
+            if (!Cancelled)
+            {
+                if (success)
+                {
+                    // Send notification that the key has been updated
+                    success = SendConfirmation(Settings.SettingsManager.Settings.GetInt(ConfigProperties.RetryAttempts), 1);
+                }
+            }
+
+            return (success && !Cancelled);
+        }
+    }
+}
