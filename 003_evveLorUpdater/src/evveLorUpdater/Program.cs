@@ -228,10 +228,11 @@ namespace evveLorUpdater
             // Copy the update file to the action file name
             if (success)
             {
-                // A copy failure leaves updateCode at 0, so the restarted application sees success
-                // while the user still gets the error message.
                 success = CopyUpdateFile(updateMethod, UpdateFile, ActionFileName);
-
+                if (!success)
+                {
+                    updateCode = 4;
+                }
             } // if
 
             // Kick out XI Registration
