@@ -31,7 +31,7 @@ namespace Priridex
             }
             catch (Exception exception)
             {
-                LogManager.Log(LoggingLevel.REQUIRED, "Exception adding action to list : " + exception.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Exception adding action to list : " + exception.Message);
             }
 
             return addSuccessful;
@@ -44,7 +44,7 @@ namespace Priridex
 
             try
             {
-                LogManager.Log(LoggingLevel.NOTICE, "Processing " +  myActions.Count + " actions");
+                LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Processing " +  myActions.Count + " actions");
                 while (myActions.Count  > 0 && processed)
                 {
 
@@ -87,7 +87,7 @@ namespace Priridex
 
                         default:
                             {
-                                LogManager.Log(LoggingLevel.NOTICE, "Action type unknown ("+ (int)type + ")");
+                                LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Action type unknown ("+ (int)type + ")");
                                 processed = false;
                                 break;
                             }
@@ -101,16 +101,16 @@ namespace Priridex
             }
             catch (Exception exception)
             {
-                LogManager.Log(LoggingLevel.REQUIRED, "Exception running action list : " + exception.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Exception running action list : " + exception.Message);
                 processed = false;
             }
 
             Clear();
 
             if (processedCount > 0)
-                LogManager.Log(LoggingLevel.UNCONDITIONAL, "Processed " + processedCount + " actions successfully");
+                LogManager.Log(LoggingLevel.LOG_ALWAYS, "Processed " + processedCount + " actions successfully");
             else
-                LogManager.Log(LoggingLevel.NOTICE, "Processed " + processedCount + " actions successfully");
+                LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Processed " + processedCount + " actions successfully");
 
             return processed;
         }
@@ -121,7 +121,7 @@ namespace Priridex
             {
                 if (myActions.Count > 0)
                 {
-                    LogManager.Log(LoggingLevel.UNCONDITIONAL, "Cancelling " + myActions.Count + " outstanding actions");
+                    LogManager.Log(LoggingLevel.LOG_ALWAYS, "Cancelling " + myActions.Count + " outstanding actions");
 
                     for (int i = 0; i < myActions.Count; i++)
                         myActions[i].Cancel();
@@ -129,7 +129,7 @@ namespace Priridex
             }
             catch (Exception exception)
             {
-                LogManager.Log(LoggingLevel.REQUIRED, "Exception cancelling action : " + exception.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Exception cancelling action : " + exception.Message);
             }
         }
 

@@ -47,7 +47,7 @@ namespace Priridex
 		public static void SendXmlDoc()
 		{
 			string
-				remoteSite = SettingsManager.Settings.GetString(ConfigProperties.SERVER) + SettingsManager.Settings.GetString(ConfigProperties.PATH);
+				remoteSite = SettingsManager.Settings.GetString(ConfigProperties.evveLorContentDomain) + SettingsManager.Settings.GetString(ConfigProperties.XMLUploadURI);
 			WriteXMLToUploadFile();
 			UploadFileByHttp(remoteSite, XmlName);
 		}
@@ -60,7 +60,7 @@ namespace Priridex
 			writerSettings.Encoding = Encoding.UTF8;
 			writerSettings.NewLineChars = Environment.NewLine;
 
-			LogManager.Log(LoggingLevel.ALWAYS, "Writing XML Upload File: " + XmlName);
+			LogManager.Log(LoggingLevel.LOG_ALWAYS, "Writing XML Upload File: " + XmlName);
 
 			// Create XmlWriter.
 			var writer = XmlWriter.Create(XmlName, writerSettings);
@@ -73,7 +73,7 @@ namespace Priridex
 			writer.WriteStartElement(CmsKeywords.LicenseDetails);
 
 			writer.WriteStartElement(CmsKeywords.Key);
-			writer.WriteString(SettingsManager.Settings.GetString(ConfigProperties.ACCESSKEY));
+			writer.WriteString(SettingsManager.Settings.GetString(ConfigProperties.EncryptionID));
 			writer.WriteEndElement(); // End of Key
 
 			writer.WriteEndElement(); // end of LicenseDetails
@@ -126,7 +126,7 @@ namespace Priridex
 		{
 			Console.WriteLine("DEBUG|Data sending to server:" + fileURL);
 
-			string authPassword = SettingsManager.Settings.GetString(ConfigProperties.ACCESSKEY);
+			string authPassword = SettingsManager.Settings.GetString(ConfigProperties.EncryptionID);
 			string authUserName = String.Empty;
 
 			if (!String.IsNullOrEmpty(fileURL))
@@ -137,7 +137,7 @@ namespace Priridex
 				{
 					try
 					{
-						LogManager.Log(LoggingLevel.WARNING, "Uploading XML doc to CMS (HTTP POST)");
+						LogManager.Log(LoggingLevel.LOG_WARNING, "Uploading XML doc to CMS (HTTP POST)");
 						var credentials = new NetworkCredential(authUserName, authPassword, serverURL);
 						var cred = new CredentialCache();
 						cred.Add(new Uri(serverURL), "Basic", credentials);
@@ -177,22 +177,22 @@ namespace Priridex
 
 								string response = Encoding.UTF8.GetString(receiveBuffer);
 
-								LogManager.Log(LoggingLevel.WARNING,
+								LogManager.Log(LoggingLevel.LOG_WARNING,
 									"Command Upload Success: " + Environment.NewLine + "========= PURE RESPONSE ========" +
 									Environment.NewLine + response + Environment.NewLine + "========= END ========");
 
-								string encryptionId = SettingsManager.Settings.GetString(ConfigProperties.ACCESSKEY);
+								string encryptionId = SettingsManager.Settings.GetString(ConfigProperties.EncryptionID);
 								var notesFile = new FileInfo(encryptionId);
 							}
 							else
 							{
-								LogManager.Log(LoggingLevel.WARNING, "Command Upload Success: OK Response from CMS");
+								LogManager.Log(LoggingLevel.LOG_WARNING, "Command Upload Success: OK Response from CMS");
 							}
 						}
 					} //try
 					catch (Exception ex)
 					{
-						LogManager.Log(LoggingLevel.CRITICAL, "Exception in HTTP upload: " + ex.Message);
+						LogManager.Log(LoggingLevel.LOG_ERROR, "Exception in HTTP upload: " + ex.Message);
 					}
 				}
 			}
@@ -200,7 +200,7 @@ namespace Priridex
 
 		public static CommResult SendEmptyMessage(string serverURI, int timeout)
 		{
-			LogManager.Log(LoggingLevel.WARNING, "Sending message to CMS");
+			LogManager.Log(LoggingLevel.LOG_WARNING, "Sending message to CMS");
 
 			var result = CommResult.UNKNOWN;
 
@@ -215,13 +215,13 @@ namespace Priridex
 			}
 			catch (WebException ex)
 			{
-				LogManager.Log(LoggingLevel.CRITICAL, "Problem sending message : " + ex.Message);
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Problem sending message : " + ex.Message);
 
 				result = GetResultFromException(ex);
 			}
 			catch (Exception ex)
 			{
-				LogManager.Log(LoggingLevel.CRITICAL, "Exception sending message to CMS : " + ex.Message);
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Exception sending message to CMS : " + ex.Message);
 			}
 
 			return result;
@@ -229,7 +229,7 @@ namespace Priridex
 
 		public CommResult GetXmlDoc(string serverURI, TimeSpan timeout, ref string responseDoc)
 		{
-			LogManager.Log(LoggingLevel.WARNING, "Getting XML doc from CMS");
+			LogManager.Log(LoggingLevel.LOG_WARNING, "Getting XML doc from CMS");
 
 			var result = CommResult.UNKNOWN;
 			responseDoc = string.Empty;
@@ -255,14 +255,14 @@ namespace Priridex
 			}
 			catch (WebException ex)
 			{
-				LogManager.Log(LoggingLevel.CRITICAL, "Problem getting XML doc : " + ex.Message);
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Problem getting XML doc : " + ex.Message);
 
 				result = GetResultFromException(ex);
 				responseDoc = string.Empty;
 			}
 			catch (Exception ex)
 			{
-				LogManager.Log(LoggingLevel.CRITICAL, "Exception getting XML doc : " + ex.Message);
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Exception getting XML doc : " + ex.Message);
 				responseDoc = string.Empty;
 			}
 

@@ -16,14 +16,14 @@ namespace Priridex
         {
             try
             {
-                var mediaFolder = new DirectoryInfo(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.APP_MEDIA_DIRECTORY)));
+                var mediaFolder = new DirectoryInfo(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.MediaLocation)));
 
                 if (!mediaFolder.Exists)
                     mediaFolder.Create();
             }
             catch (Exception exception)
             {
-                LogManager.Log(LoggingLevel.REQUIRED, "Exception creating media directory : " + exception.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Exception creating media directory : " + exception.Message);
             }
 
             return true;
@@ -31,18 +31,18 @@ namespace Priridex
 
         public bool DeleteStoredMedia()
         {
-            LogManager.Log(LoggingLevel.UNCONDITIONAL, "Deleting all media files");
+            LogManager.Log(LoggingLevel.LOG_ALWAYS, "Deleting all media files");
 
             try
             {
-                var mediaFolder = new DirectoryInfo(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.APP_MEDIA_DIRECTORY)));
+                var mediaFolder = new DirectoryInfo(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.MediaLocation)));
 
                 if (mediaFolder.Exists)
                     mediaFolder.Delete(true);
             }
             catch (Exception exception)
             {
-                LogManager.Log(LoggingLevel.REQUIRED, "Exception deleting media directory : " + exception.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Exception deleting media directory : " + exception.Message);
             }
 
             return true;
@@ -59,7 +59,7 @@ namespace Priridex
 
         public bool DoInstall(bool useVsFilter)
         {
-            LogManager.Log(LoggingLevel.UNCONDITIONAL, "Configuring installation for " + OS.HostOSName);
+            LogManager.Log(LoggingLevel.LOG_ALWAYS, "Configuring installation for " + OS.HostOSName);
 
             CreateMediaDirectory();
             InstallCodec();
@@ -76,7 +76,7 @@ namespace Priridex
                 for (int n = 0; n < folders.Length; n++)
                 {
                     var args = "\"" + folders[n] + "\" /e /t /c /p " + permissions;
-                    FileHelperMethods.ExecuteCommand(cmd, args, LoggingLevel.UNCONDITIONAL);        //grant access to files so that we can handle media files appropriately 
+                    FileHelperMethods.ExecuteCommand(cmd, args, LoggingLevel.LOG_ALWAYS);        //grant access to files so that we can handle media files appropriately 
                 }
             }
             
@@ -99,7 +99,7 @@ namespace Priridex
                 }
                 catch (Exception exception)
                 {
-                    LogManager.Log(LoggingLevel.REQUIRED, "Exception changing OPT play registry entry : " + exception.Message);
+                    LogManager.Log(LoggingLevel.LOG_ERROR, "Exception changing OPT play registry entry : " + exception.Message);
                     if (subKey != null)
                         subKey.Close();
 
@@ -118,7 +118,7 @@ namespace Priridex
                 }
                 catch (Exception exception)
                 {
-                    LogManager.Log(LoggingLevel.REQUIRED, "Exception changing OPT open registry entry : " + exception.Message);
+                    LogManager.Log(LoggingLevel.LOG_ERROR, "Exception changing OPT open registry entry : " + exception.Message);
                 }
                 finally
                 {
@@ -154,7 +154,7 @@ namespace Priridex
             }
             catch (Exception e)
             {
-                LogManager.Log(LoggingLevel.UNCONDITIONAL, "Mutex exception : " + e.Message);
+                LogManager.Log(LoggingLevel.LOG_ALWAYS, "Mutex exception : " + e.Message);
             }
 
             if (mutex != null)
@@ -164,11 +164,11 @@ namespace Priridex
 
             if (isUpdating)
             {
-                LogManager.Log(LoggingLevel.UNCONDITIONAL, "Cleaning not required");
+                LogManager.Log(LoggingLevel.LOG_ALWAYS, "Cleaning not required");
             }
             else
             {
-                LogManager.Log(LoggingLevel.UNCONDITIONAL, "Cleaning installation for " + OS.HostOSName);
+                LogManager.Log(LoggingLevel.LOG_ALWAYS, "Cleaning installation for " + OS.HostOSName);
                 RegisterVsFilter(false);
                 RegisterSDBFile(false);
                 DeleteStoredMedia();
@@ -185,8 +185,8 @@ namespace Priridex
         {
             var maxAttempts = 3;
 
-            var url = SettingsManager.Settings.GetString(ConfigProperties.MSG_RECEIPTS_URL);
-            url = url + SettingsManager.Settings.GetString(ConfigProperties.URL_VALIDATE_DEVICE);
+            var url = SettingsManager.Settings.GetString(ConfigProperties.evveLorContentDomain);
+            url = url + SettingsManager.Settings.GetString(ConfigProperties.InstallURI);
 
 
             var commResult = Comm.CommResult.UNKNOWN;
@@ -239,7 +239,7 @@ namespace Priridex
                 ActionList.myList.Clear();
             }
             if (!string.IsNullOrEmpty(report))
-                 LogManager.Log(LoggingLevel.UNCONDITIONAL, report);
+                 LogManager.Log(LoggingLevel.LOG_ALWAYS, report);
             return xmlValid;
         }
 
@@ -247,13 +247,13 @@ namespace Priridex
         {
             var isOk = true;
 
-            var url = SettingsManager.Settings.GetString(ConfigProperties.URL_MSG_UNINSTALL);
+            var url = SettingsManager.Settings.GetString(ConfigProperties.UnInstallURI);
 
             if (!string.IsNullOrEmpty(url))
             {
-                LogManager.Log(LoggingLevel.UNCONDITIONAL, "Informing CMS of uninstall");
+                LogManager.Log(LoggingLevel.LOG_ALWAYS, "Informing CMS of uninstall");
 
-                url = SettingsManager.Settings.GetString(ConfigProperties.MSG_RECEIPTS_URL) + url;
+                url = SettingsManager.Settings.GetString(ConfigProperties.evveLorContentDomain) + url;
                 Comm.CommResult commResult;
                 int attempts = 5;
                 do
@@ -303,7 +303,7 @@ namespace Priridex
 
                 for (int nAttempts = 0; nAttempts < numAttempts; nAttempts++)
                 {
-                    FileHelperMethods.ExecuteCommand("regsvr32", args, LoggingLevel.UNCONDITIONAL);
+                    FileHelperMethods.ExecuteCommand("regsvr32", args, LoggingLevel.LOG_ALWAYS);
                     System.Threading.Thread.Sleep(retryInterval);
                 }
             }
@@ -327,7 +327,7 @@ namespace Priridex
                 else
                     sdbName += "32";
 
-                FileHelperMethods.ExecuteCommand("sdbinst", action + " \"" + Path.Combine(AppController.ApplicationFolder, sdbName + ".sdb") + "\"", LoggingLevel.UNCONDITIONAL);
+                FileHelperMethods.ExecuteCommand("sdbinst", action + " \"" + Path.Combine(AppController.ApplicationFolder, sdbName + ".sdb") + "\"", LoggingLevel.LOG_ALWAYS);
             }
 
             return true;
@@ -337,7 +337,7 @@ namespace Priridex
         {
             var codecName = Path.Combine(AppController.ApplicationFolder, "Codec\\Xvid.exe");
 
-            Logging.LogManager.Log(LoggingLevel.UNCONDITIONAL, "Installing XVid Codec : " + codecName + " --mode unattended --unattendedmodeui minimal --decode_divx false --decode_3ivx false --decode_other false");
+            Logging.LogManager.Log(LoggingLevel.LOG_ALWAYS, "Installing XVid Codec : " + codecName + " --mode unattended --unattendedmodeui minimal --decode_divx false --decode_3ivx false --decode_other false");
             var startInfo = new ProcessStartInfo
             {
                 FileName = codecName,
@@ -355,7 +355,7 @@ namespace Priridex
             }
             catch (Exception exception)
             {
-                Logging.LogManager.Log(LoggingLevel.UNCONDITIONAL, "Codec installation exception : " + exception.Message);
+                Logging.LogManager.Log(LoggingLevel.LOG_ALWAYS, "Codec installation exception : " + exception.Message);
             }
         }
     }

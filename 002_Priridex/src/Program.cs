@@ -33,17 +33,17 @@ namespace Priridex
         [STAThread]
         private static void Main(string[] args)
         {
-            AppController.RunningAppType = AppType.EVVELOR;
+            AppController.RunningAppType = AppType.evveLor;
 
             if (AppIsAlreadyRunning())
             {
-                LogManager.Log(LoggingLevel._NONE, LogMessages.AppAlreadyRunningException);
+                LogManager.Log(LoggingLevel.LOG_ALWAYS, LogMessages.AppAlreadyRunningException);
                 MessageBox.Show("You are not allowed to run more than one\r\ninstance of this program at the same time.\r\nPlease wait at least 30 seconds and try again", "i-Vue Content Driven Digital Signage", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                 Environment.Exit(0);
             }
 
-            LogManager.Log(LoggingLevel._NONE, String.Empty);
-            LogManager.Log(LoggingLevel._NONE, "EvveLor v" + Application.ProductVersion + " start");
+            LogManager.Log(LoggingLevel.LOG_ALWAYS, String.Empty);
+            LogManager.Log(LoggingLevel.LOG_ALWAYS, "EvveLor v" + Application.ProductVersion + " start");
             //start with exe commands
 
             string cmd = string.Empty;
@@ -57,8 +57,8 @@ namespace Priridex
             if (cmd.Equals("/INSTALL"))
             {
                 SettingsManager.Settings.CreateDefault();
-                SettingsManager.Settings.SetProperty(ConfigProperties.MACHINE_UID, MachineUID.GetMachineUID());
-                SettingsManager.Settings.SetProperty(ConfigProperties.CLIENT_NAME, "evveLor");
+                SettingsManager.Settings.SetProperty(ConfigProperties.MacUID, MachineUID.GetMachineUID());
+                SettingsManager.Settings.SetProperty(ConfigProperties.AppType, "evveLor");
 
                 // /INSTALL with any other argument count writes the defaults and then carries on
                 // into a normal start.
@@ -90,7 +90,7 @@ namespace Priridex
             else if (cmd.Equals("/DEBUG"))
             {
                 // /DEBUG only lowers the log level and then runs normally.
-                LogManager.MinimumLoggingLevel = LoggingLevel.DEBUG;
+                LogManager.MinimumLoggingLevel = LoggingLevel.LOG_DEBUG;
             }
             else if (cmd.Equals("/TAG "))
             {
@@ -113,7 +113,7 @@ namespace Priridex
                         {
                             if (OptFileHandler.TagFile(filePath, tagName))
                             {
-                                LogManager.Log(LoggingLevel._NONE, "Tagged media file '" + filePath + "'");
+                                LogManager.Log(LoggingLevel.LOG_ALWAYS, "Tagged media file '" + filePath + "'");
                             }
                             ExitApplication();
                         }
@@ -122,7 +122,7 @@ namespace Priridex
                     {
                         if (OptFileHandler.UnTagFile(filePath))
                         {
-                            LogManager.Log(LoggingLevel._NONE, "Untagged media file '" + filePath + "'");
+                            LogManager.Log(LoggingLevel.LOG_ALWAYS, "Untagged media file '" + filePath + "'");
                         }
                         ExitApplication();
                     }
@@ -136,7 +136,7 @@ namespace Priridex
                 {
                     commandAppParams = args[2];
                 }
-                FileHelperMethods.ExecuteCommand(commandAppName, commandAppParams, LoggingLevel._NONE);
+                FileHelperMethods.ExecuteCommand(commandAppName, commandAppParams, LoggingLevel.LOG_ALWAYS);
                 ExitApplication();
             }
             else
@@ -157,13 +157,13 @@ namespace Priridex
                             errMessage = String.Format(LogMessages.UpdateFailedException, returnCode);
                         }
                     }
-                    LogManager.Log(LoggingLevel._NONE, errMessage);
+                    LogManager.Log(LoggingLevel.LOG_ALWAYS, errMessage);
                     // Migrates the registry settings, clears the update request, and records the
                     // new version.
                     SettingsManager.MigrateSettings(new RegistryStore(), SettingsManager.Settings);
-                    SettingsManager.Settings.SetProperty(ConfigProperties.UPDATE_OPT_LOCATION, string.Empty);
-                    SettingsManager.Settings.SetProperty(ConfigProperties.UPDATE_REQD_DATE, string.Empty);
-                    SettingsManager.Settings.SetProperty(ConfigProperties.VERSION, Application.ProductVersion);
+                    SettingsManager.Settings.SetProperty(ConfigProperties.UpdateExecutable, string.Empty);
+                    SettingsManager.Settings.SetProperty(ConfigProperties.UpdateTime, string.Empty);
+                    SettingsManager.Settings.SetProperty(ConfigProperties.ApplicationVersion, Application.ProductVersion);
 
                     // Ensure the evveLorUpdater app has completely ended before restarting i-Vue
 
@@ -183,7 +183,7 @@ namespace Priridex
                     }
                     catch (Exception e)
                     {
-                        LogManager.Log(LoggingLevel._ERROR, "Exception waiting for updater to exit : " + e.Message);
+                        LogManager.Log(LoggingLevel.LOG_ERROR, "Exception waiting for updater to exit : " + e.Message);
                     }
                 }
             }
@@ -193,7 +193,7 @@ namespace Priridex
 
             // A machine without a valid UID shows the dialog and exits before any browser is
             // started.
-            if (!MachineUID.IsValidUID(SettingsManager.Settings.GetString(ConfigProperties.MACHINE_UID)))
+            if (!MachineUID.IsValidUID(SettingsManager.Settings.GetString(ConfigProperties.MacUID)))
             {
                 NotLicensedDialogue notLicensed = new NotLicensedDialogue();
                 notLicensed.ShowDialog();
@@ -202,7 +202,7 @@ namespace Priridex
 
             if (SamiFileHandler.PromoteSamiRenderer())
             {
-                LogManager.Log(LoggingLevel._NONE, "EvveLor v" + Application.ProductVersion + " Subtitle renderer promoted. Restarting.");
+                LogManager.Log(LoggingLevel.LOG_ALWAYS, "EvveLor v" + Application.ProductVersion + " Subtitle renderer promoted. Restarting.");
 
                 // The reboot is scheduled 10 seconds ahead. Start-up carries on in the meantime.
                 Process.Start("shutdown", "/r /t 10 /c \"Applying subtitle fix and restarting\" ");
@@ -219,7 +219,7 @@ namespace Priridex
                 int changedFiles = MediaCacheManager.ProcessOutstandingActions();
                 if (changedFiles > 0)
                 {
-                    LogManager.Log(LoggingLevel._NONE, "Files were successfully updated on application launch : " + changedFiles);
+                    LogManager.Log(LoggingLevel.LOG_ALWAYS, "Files were successfully updated on application launch : " + changedFiles);
                 }
             }
 
@@ -268,11 +268,11 @@ namespace Priridex
 
             while (GetBrowserStatus() == BrowserState.RUNNING)
             {
-                LogManager.Log(LoggingLevel.DEBUG, "Top of serverRun outer execution loop");
+                LogManager.Log(LoggingLevel.LOG_DEBUG, "Top of serverRun outer execution loop");
 
                 do
                 {
-                    LogManager.Log(LoggingLevel.DEBUG, "Top of serverRun inner execution loop");
+                    LogManager.Log(LoggingLevel.LOG_DEBUG, "Top of serverRun inner execution loop");
 
                     int resultType = (int)ResultValue.RESULT_SUCCESS;
                     if (Browser404Visible())
@@ -281,16 +281,15 @@ namespace Priridex
                     }
                     try
                     {
-                        string strURL = SettingsManager.Settings.GetString(ConfigProperties.CMS_URLTOP);
-                        strURL += SettingsManager.Settings.GetString(ConfigProperties.CMS_TV_0);
+                        string strURL = SettingsManager.Settings.GetString(ConfigProperties.evveLorContentDomain);
+                        strURL += SettingsManager.Settings.GetString(ConfigProperties.XMLDownloadURI);
 
                         // CMS_TIMEOUT is in seconds, while the wait settings below are in minutes.
-                        TimeSpan timeout = TimeSpan.FromSeconds((double)SettingsManager.Settings.GetInt(ConfigProperties.CMS_TIMEOUT));
+                        TimeSpan timeout = TimeSpan.FromSeconds((double)SettingsManager.Settings.GetInt(ConfigProperties.CmsAccessTimeout));
                         string innerText = String.Empty;
                         Comm.CommResult gotDoc = comms.GetXmlDoc(strURL, timeout, ref innerText);
                         switch (gotDoc)
                         {
-                            case Comm.CommResult.COMMS_FAILED:
                             default:
                                 resultType = (int)ResultValue.RESULT_GET_LIST_ERROR;
                                 break;
@@ -325,14 +324,14 @@ namespace Priridex
                     // when the read fails before setting it again.
                     if (login == LoginSetting.LOGIN_EXPIRED)
                     {
-                        LogManager.Log(LoggingLevel._ERROR, "Account login expired - Disabling media playback");
-                        SettingsManager.Settings.SetProperty(ConfigProperties.SV_CONFIG_FILE, string.Empty);
+                        LogManager.Log(LoggingLevel.LOG_ERROR, "Account login expired - Disabling media playback");
+                        SettingsManager.Settings.SetProperty(ConfigProperties.TemplateURI, string.Empty);
                         resultType = (int)ResultValue.RESULT_ACCOUNT_EXPIRED;
                     }
                     else if (login == LoginSetting.LOGIN_INVALID)
                     {
-                        LogManager.Log(LoggingLevel._ERROR, "Account login invalid - Disabling media playback");
-                        SettingsManager.Settings.SetProperty(ConfigProperties.SV_CONFIG_FILE, string.Empty);
+                        LogManager.Log(LoggingLevel.LOG_ERROR, "Account login invalid - Disabling media playback");
+                        SettingsManager.Settings.SetProperty(ConfigProperties.TemplateURI, string.Empty);
                         // An invalid login leaves the inner loop at once. The outer loop then
                         // waits and restarts the browser before it tries the CMS again.
                         break;
@@ -343,7 +342,7 @@ namespace Priridex
                         TimeSpan newTimeout = default(TimeSpan);
                         try
                         {
-                            minimumTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.CMS_WAIT_PERSIST));
+                            minimumTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.MinRequestPeriod));
                             switch (resultType)
                             {
                                 case (int)ResultValue.RESULT_SUCCESS:          // Completed successfully
@@ -352,10 +351,10 @@ namespace Priridex
                                     // CMS_WAIT 10 and CMS_WAIT_RAND 5 give a wait of 10 to 14
                                     // minutes. A value of 0 adds nothing, and a negative value
                                     // throws into the catch below.
-                                    TimeSpan randRangeTime = TimeSpan.FromMinutes(rand.Next(SettingsManager.Settings.GetInt(ConfigProperties.CMS_WAIT_RAND)));
-                                    newTimeout = randRangeTime + TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.CMS_WAIT));
+                                    TimeSpan randRangeTime = TimeSpan.FromMinutes(rand.Next(SettingsManager.Settings.GetInt(ConfigProperties.ActionRequestDither)));
+                                    newTimeout = randRangeTime + TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ActionRequestPeriod));
 
-                                    LogManager.Log(LoggingLevel.DETAIL, "Completed action list");
+                                    LogManager.Log(LoggingLevel.LOG_INFO, "Completed action list");
                                     // A pending PC restart is only acted on after a fully
                                     // successful action list.
                                     if (ShutdownServices.RestartRequired)
@@ -365,18 +364,18 @@ namespace Priridex
 
                                     break;
                                 case (int)ResultValue.RESULT_GET_LIST_ERROR:         // Error getting doc from CMS
-                                    newTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.CMS_RETRY_WAIT));
+                                    newTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
                                     break;
                                 case (int)ResultValue.RESULT_PROCESS_LIST_ERROR:         // Error processing actions from doc
-                                    newTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.CMS_RETRY_WAIT));
-                                    LogManager.Log(LoggingLevel._ERROR, "Error when executing action list");
+                                    newTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
+                                    LogManager.Log(LoggingLevel.LOG_ERROR, "Error when executing action list");
                                     break;
                                 case (int)ResultValue.RESULT_ACCOUNT_EXPIRED:         // Your account has expired
-                                    newTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.CMS_RETRY_WAIT));
-                                    LogManager.Log(LoggingLevel._ERROR, "Account expired");
+                                    newTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
+                                    LogManager.Log(LoggingLevel.LOG_ERROR, "Account expired");
                                     break;
                                 default:
-                                    LogManager.Log(LoggingLevel._ERROR, "Unknown action result " + resultType);
+                                    LogManager.Log(LoggingLevel.LOG_ERROR, "Unknown action result " + resultType);
                                     break;
                             }
                         }
@@ -385,12 +384,12 @@ namespace Priridex
                             // If any setting read or conversion fails, the minimum falls back to 5
                             // minutes. newTimeout keeps whatever was set before the failure.
                             minimumTimeout = TimeSpan.FromMinutes(5);
-                            LogManager.Log(LoggingLevel._ERROR, "Exception getting minimum time : " + e.Message);
+                            LogManager.Log(LoggingLevel.LOG_ERROR, "Exception getting minimum time : " + e.Message);
                         }
 
                         newTimeout = CMSManager.CalculateCMSAccessWait(newTimeout, minimumTimeout);
                         
-                        LogManager.Log(LoggingLevel.INFO, "Waiting " + newTimeout.TotalMinutes + " minutes before accessing CMS again");
+                        LogManager.Log(LoggingLevel.LOG_INFO, "Waiting " + newTimeout.TotalMinutes + " minutes before accessing CMS again");
                         DateTime cmsTimeout = DateTime.Now.Add(newTimeout);
 
                         BrowserState state = GetBrowserStatus();
@@ -412,16 +411,16 @@ namespace Priridex
                         }
                     }
                 } while (GetBrowserStatus() == BrowserState.RUNNING && login != LoginSetting.LOGIN_INVALID);
-                LogManager.Log(LoggingLevel.DEBUG, "Exited serverRun inner execution loop");
+                LogManager.Log(LoggingLevel.LOG_DEBUG, "Exited serverRun inner execution loop");
 
                 // After an invalid login, the loop waits at least 5 minutes, then restarts the
                 // browser and tries again.
                 if (GetBrowserStatus() == BrowserState.RUNNING && login == LoginSetting.LOGIN_INVALID)
                 {
                     // Sleep for a bit then try again to CMS
-                    TimeSpan newTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.CMS_RETRY_WAIT));
+                    TimeSpan newTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
                     newTimeout = CMSManager.CalculateCMSAccessWait(newTimeout, TimeSpan.FromMinutes(5));
-                    LogManager.Log(LoggingLevel.INFO, "Waiting " + newTimeout.TotalMinutes + " minutes after invalid login");
+                    LogManager.Log(LoggingLevel.LOG_INFO, "Waiting " + newTimeout.TotalMinutes + " minutes after invalid login");
                     DateTime invalidTimeout = DateTime.Now.Add(newTimeout);
                     while (DateTime.Now.CompareTo(invalidTimeout) < 0 && GetBrowserStatus() == BrowserState.RUNNING)
                     {
@@ -465,18 +464,18 @@ namespace Priridex
 
                     if (!success)
                     {
-                        LogManager.Log(LoggingLevel._ERROR, "Unable to start browser thread");
+                        LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to start browser thread");
                     }
                     else
                     {
-                        LogManager.Log(LoggingLevel.DETAIL, "Started browser thread");
+                        LogManager.Log(LoggingLevel.LOG_INFO, "Started browser thread");
                         // This resets the age used by TimeToRestartBrowser.
                         browserThreadStartTime = DateTime.Now;
                     }
                 }
                 catch (Exception e)
                 {
-                    LogManager.Log(LoggingLevel._ERROR, "Exception starting browser thread : " + e.Message);
+                    LogManager.Log(LoggingLevel.LOG_ERROR, "Exception starting browser thread : " + e.Message);
                     browserThread = null;
                 }
             }
@@ -489,13 +488,13 @@ namespace Priridex
                     {
                         if (!browserThread.IsAlive)
                         {
-                            LogManager.Log(LoggingLevel.DEBUG, "Show Media - Browser thread not alive");
+                            LogManager.Log(LoggingLevel.LOG_DEBUG, "Show Media - Browser thread not alive");
                         }
                         else // Browser thread is up
                         {
                             if (myBrowser == null)
                             {
-                                LogManager.Log(LoggingLevel.DEBUG, "Show Media - Waiting for browser to be instanciated");
+                                LogManager.Log(LoggingLevel.LOG_DEBUG, "Show Media - Waiting for browser to be instanciated");
                                 // 30 × 3 = 90 polls of a third of a second give the form about 30
                                 // seconds to be created on the browser thread.
                                 int count = 30;
@@ -510,20 +509,20 @@ namespace Priridex
 
                             if (myBrowser == null)
                             {
-                                LogManager.Log(LoggingLevel.DETAIL, "Show Media - Browser object not ready to use");
+                                LogManager.Log(LoggingLevel.LOG_INFO, "Show Media - Browser object not ready to use");
                             }
                             else
                             {
                                 //show our content when our window is created
-                                string strURL = SettingsManager.Settings.GetString(ConfigProperties.SV_URLTOP);
-                                strURL += SettingsManager.Settings.GetString(ConfigProperties.TV_0);
+                                string strURL = SettingsManager.Settings.GetString(ConfigProperties.evveLorDisplayDomain);
+                                strURL += SettingsManager.Settings.GetString(ConfigProperties.TemplateURI);
                                 myBrowser.ShowMedia(strURL);
                             }
                         }
                     }
                     catch (Exception e)
                     {
-                        LogManager.Log(LoggingLevel._ERROR, "Exception showing CMS URI in browser : " + e.Message);
+                        LogManager.Log(LoggingLevel.LOG_ERROR, "Exception showing CMS URI in browser : " + e.Message);
                     }
                 }
             }
@@ -552,11 +551,11 @@ namespace Priridex
                     sayStopped = true;
                     break;
                 case BrowserState.ABORTING:
-                    LogManager.Log(LoggingLevel._NONE, "Waiting for browser thread to stop");
+                    LogManager.Log(LoggingLevel.LOG_ALWAYS, "Waiting for browser thread to stop");
                     sayStopped = true;
                     break;
                 case BrowserState.RUNNING:
-                    LogManager.Log(LoggingLevel.DETAIL, "Stopping browser thread");
+                    LogManager.Log(LoggingLevel.LOG_INFO, "Stopping browser thread");
                     try
                     {
                         browserThread.Abort();
@@ -564,13 +563,13 @@ namespace Priridex
                     }
                     catch (Exception e)
                     {
-                        LogManager.Log(LoggingLevel._ERROR, "Exception stopping browser thread : " + e.Message);
+                        LogManager.Log(LoggingLevel.LOG_ERROR, "Exception stopping browser thread : " + e.Message);
                         success = false;
                     }
                     sayStopped = success;
                     break;
                 default:
-                    LogManager.Log(LoggingLevel._ERROR, "Unhandled thread status " + bstate + " in StopBrowser");
+                    LogManager.Log(LoggingLevel.LOG_ERROR, "Unhandled thread status " + bstate + " in StopBrowser");
                     break;
             }
             if (sayStopped)
@@ -588,17 +587,17 @@ namespace Priridex
                     success = !browserThread.IsAlive;
                     if (!success)
                     {
-                        LogManager.Log(LoggingLevel._ERROR, "Browser thread did not stop in time");
+                        LogManager.Log(LoggingLevel.LOG_ERROR, "Browser thread did not stop in time");
                     }
                 }
                 catch (Exception e)
                 {
-                    LogManager.Log(LoggingLevel._ERROR, "Exception waiting for browser thread to stop : " + e.Message);
+                    LogManager.Log(LoggingLevel.LOG_ERROR, "Exception waiting for browser thread to stop : " + e.Message);
                     success = false;
                 }
                 if (success)
                 {
-                    LogManager.Log(LoggingLevel.DETAIL, "Stopped browser thread");
+                    LogManager.Log(LoggingLevel.LOG_INFO, "Stopped browser thread");
                 }
             }
 
@@ -621,11 +620,11 @@ namespace Priridex
             }
             if (!success)
             {
-                LogManager.Log(LoggingLevel._ERROR, "Unable to restart browser");
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to restart browser");
             }
             else
             {
-                LogManager.Log(LoggingLevel._NONE, "Browser restarted");
+                LogManager.Log(LoggingLevel.LOG_ALWAYS, "Browser restarted");
             }
         }
         /// <summary>
@@ -636,7 +635,7 @@ namespace Priridex
         {
             bool result = false;
 
-            int hoursToRestart = SettingsManager.Settings.GetInt(ConfigProperties.PC_BROWSER_MAXHR);
+            int hoursToRestart = SettingsManager.Settings.GetInt(ConfigProperties.BrowserMaxHours);
             // Zero or a negative value turns off restarts based on the browser's age.
             if (hoursToRestart > 0)
             {
@@ -647,8 +646,8 @@ namespace Priridex
                 DateTime nowTime = DateTime.Now;
                 if (nowTime.CompareTo(mustRestartTime) >= 0)
                 {
-                    int restartTimeStart = SettingsManager.Settings.GetInt(ConfigProperties.PC_BROWSER_STARTHR);
-                    int restartTimeEnd = SettingsManager.Settings.GetInt(ConfigProperties.PC_BROWSER_ENDTHR);
+                    int restartTimeStart = SettingsManager.Settings.GetInt(ConfigProperties.BrowserRestartFrom);
+                    int restartTimeEnd = SettingsManager.Settings.GetInt(ConfigProperties.BrowserRestartTo);
 
                     // Start < end
                     // s<x<e
@@ -700,8 +699,8 @@ namespace Priridex
             }
             while (updateThreadAbort == false)
             {
-                string filePath = SettingsManager.Settings.GetString(ConfigProperties.UPDATE_OPT_LOCATION);
-                string updateTime = SettingsManager.Settings.GetString(ConfigProperties.UPDATE_REQD_DATE);
+                string filePath = SettingsManager.Settings.GetString(ConfigProperties.UpdateExecutable);
+                string updateTime = SettingsManager.Settings.GetString(ConfigProperties.UpdateTime);
                 if (!String.IsNullOrEmpty(updateTime) && !String.IsNullOrEmpty(filePath))
                 {
                     bool timeParsed = false;
@@ -715,22 +714,22 @@ namespace Priridex
                     }
                     catch (Exception e)
                     {
-                        LogManager.Log(LoggingLevel._ERROR, String.Format(LogMessages.UpdateTimeParsingException, updateTime, e.Message));
+                        LogManager.Log(LoggingLevel.LOG_ERROR, String.Format(LogMessages.UpdateTimeParsingException, updateTime, e.Message));
                     }
                     if (timeParsed)
                     {
                         DateTime now = DateTime.Now;
-                        LogManager.Log(LoggingLevel.DEBUG, "Comparing " + utc + " with " + now);
+                        LogManager.Log(LoggingLevel.LOG_DEBUG, "Comparing " + utc + " with " + now);
                         if (now.CompareTo(utc) >= 0)
                         {
                             // Both settings are cleared before the launch, so a missing file or a
                             // failed launch is not retried on later cycles.
-                            SettingsManager.Settings.SetProperty(ConfigProperties.UPDATE_OPT_LOCATION, String.Empty);
-                            SettingsManager.Settings.SetProperty(ConfigProperties.UPDATE_REQD_DATE, String.Empty);
+                            SettingsManager.Settings.SetProperty(ConfigProperties.UpdateExecutable, String.Empty);
+                            SettingsManager.Settings.SetProperty(ConfigProperties.UpdateTime, String.Empty);
 
                             if (!File.Exists(filePath))
                             {
-                                LogManager.Log(LoggingLevel._ERROR, "Cannot find update file '" + filePath + "'");
+                                LogManager.Log(LoggingLevel.LOG_ERROR, "Cannot find update file '" + filePath + "'");
                             }
                             else
                             {
@@ -739,7 +738,7 @@ namespace Priridex
                                 string productID = Installation.InstalledProductGUID;
                                 try
                                 {
-                                    LogManager.Log(LoggingLevel._NONE, "Executing update file '" + filePath + "'");
+                                    LogManager.Log(LoggingLevel.LOG_ALWAYS, "Executing update file '" + filePath + "'");
                                     Directory.CreateDirectory(tempDir);
                                     // The updater runs as a copy under updateTmp. The /UPDATED
                                     // start-up path deletes that folder.
@@ -761,20 +760,20 @@ namespace Priridex
                                 }
                                 catch (Exception e)
                                 {
-                                    LogManager.Log(LoggingLevel._ERROR, String.Format(LogMessages.UpdateFileExecutionException, filePath, e.Message));
+                                    LogManager.Log(LoggingLevel.LOG_ERROR, String.Format(LogMessages.UpdateFileExecutionException, filePath, e.Message));
                                 }
                             }
                         }
                     }
                 }
                 DateTime dateNow = DateTime.Now;
-                wakeupTime = dateNow.AddMinutes(SettingsManager.Settings.GetInt(ConfigProperties.UPDATE_SCHED_WAIT));
+                wakeupTime = dateNow.AddMinutes(SettingsManager.Settings.GetInt(ConfigProperties.UpdateCheckPeriod));
                 while (updateThreadAbort == false && DateTime.Now.CompareTo(wakeupTime) < 0)
                 {
                     Thread.Sleep(interval);
                 }
             }
-            LogManager.Log(LoggingLevel.DETAIL, "Exiting updater thread");
+            LogManager.Log(LoggingLevel.LOG_INFO, "Exiting updater thread");
         }
         #endregion
         /// <summary>
@@ -788,7 +787,7 @@ namespace Priridex
                 myBrowser = new Browser();
                 Application.Run(myBrowser);
                 myBrowser = null;
-                LogManager.Log(LoggingLevel.DETAIL, "Browser thread exited normally");
+                LogManager.Log(LoggingLevel.LOG_INFO, "Browser thread exited normally");
             }
             catch (Exception e)
             {
@@ -797,7 +796,7 @@ namespace Priridex
                 BrowserState browserThreadState = GetBrowserStatus();
                 // An abort requested by StopBrowser is expected, so it is logged only at detail
                 // level.
-                LogManager.Log(browserThreadState == BrowserState.ABORTING ? LoggingLevel.DETAIL : LoggingLevel._ERROR,
+                LogManager.Log(browserThreadState == BrowserState.ABORTING ? LoggingLevel.LOG_INFO : LoggingLevel.LOG_ERROR,
                     "Exception running browser : " + e.Message);
             }
             // Make sure we kill any downloads
@@ -839,9 +838,9 @@ namespace Priridex
             }
             catch (ApplicationException e)
             {
-                LogManager.Log(LoggingLevel._ERROR, String.Format(LogMessages.MutexReleaseFailureException, e.Message));
+                LogManager.Log(LoggingLevel.LOG_ERROR, String.Format(LogMessages.MutexReleaseFailureException, e.Message));
             }
-            LogManager.Log(LoggingLevel._NONE, "EvveLor exit");
+            LogManager.Log(LoggingLevel.LOG_ALWAYS, "EvveLor exit");
             System.Environment.Exit(0);
         }
         private static bool GetValidActivationCode()
@@ -856,7 +855,7 @@ namespace Priridex
                 // The code is still missing after the login dialog, so the program exits.
                 if (CheckRegistryActivationCode())
                 { // no login details - no point going on
-                    LogManager.Log(LoggingLevel._NONE, "No activation code was specified");
+                    LogManager.Log(LoggingLevel.LOG_ALWAYS, "No activation code was specified");
                     ExitApplication();
                 }
 
@@ -887,8 +886,8 @@ namespace Priridex
         }
         private static bool CheckRegistryActivationCode()
         {
-            return String.IsNullOrEmpty(SettingsManager.Settings.GetString(ConfigProperties.TV_0))
-                || String.IsNullOrEmpty(SettingsManager.Settings.GetString(ConfigProperties.CMS_TV_0));
+            return String.IsNullOrEmpty(SettingsManager.Settings.GetString(ConfigProperties.TemplateURI))
+                || String.IsNullOrEmpty(SettingsManager.Settings.GetString(ConfigProperties.XMLDownloadURI));
         }
 
         /// <summary>
@@ -981,7 +980,7 @@ namespace Priridex
                 }
                 catch (Exception e)
                 {
-                    LogManager.Log(LoggingLevel._ERROR, "Exception getting browser thread state : " + e.Message);
+                    LogManager.Log(LoggingLevel.LOG_ERROR, "Exception getting browser thread state : " + e.Message);
                     bstate = BrowserState.UNKNOWN;
                 }
             }
@@ -1013,7 +1012,7 @@ namespace Priridex
                     bsstr = "Blocked";
                     break;
             }
-            LogManager.Log(LoggingLevel.DEBUG, "Browser status = " + bsstr + " (" + strState + ")");
+            LogManager.Log(LoggingLevel.LOG_DEBUG, "Browser status = " + bsstr + " (" + strState + ")");
             return bstate;
         }
 
@@ -1048,7 +1047,7 @@ namespace Priridex
             }
             catch (Exception e)
             {
-                LogManager.Log(LoggingLevel._ERROR, String.Format(LogMessages.Browser404PageException, e.Message));
+                LogManager.Log(LoggingLevel.LOG_ERROR, String.Format(LogMessages.Browser404PageException, e.Message));
             }
             return nav404visible;
         }

@@ -70,7 +70,7 @@ namespace Priridex
             }
             catch (Exception ex)
             {
-                LogManager.Log(LoggingLevel.tERROR, "Error loading XML: " + ex.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Error loading XML: " + ex.Message);
             }
 
             if (null != document)
@@ -347,24 +347,24 @@ namespace Priridex
             }
             catch (FileNotFoundException uex)
             {
-                LogManager.Log(LoggingLevel.tERROR, defaultMessage + ": NotFound Error : " + xml + "\n " + uex.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, defaultMessage + ": NotFound Error : " + xml + "\n " + uex.Message);
                 return false;
             }
             catch (XmlException ix)
             {
-                LogManager.Log(LoggingLevel.tERROR, defaultMessage + ": Other Error: " + xml + "\n " + ix.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, defaultMessage + ": Other Error: " + xml + "\n " + ix.Message);
                 return false;
             }
             catch (Exception ax)
             {
-                LogManager.Log(LoggingLevel.tERROR, defaultMessage + ": General Error: " + xml + "\n " + ax.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, defaultMessage + ": General Error: " + xml + "\n " + ax.Message);
                 return false;
             }
         }
 
         private void ValidationEvent(object sender, ValidationEventArgs e)
         {
-            LogManager.Log(LoggingLevel.tERROR, "XML Validation Error: " + e.Message);
+            LogManager.Log(LoggingLevel.LOG_ERROR, "XML Validation Error: " + e.Message);
             validationFlag = false;
         }
    

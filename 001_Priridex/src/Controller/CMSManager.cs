@@ -2,9 +2,7 @@ using System;
 using Priridex.Logging;
 using Priridex.FileHandling;
 using Priridex.Settings;
-using Priridex.Strings;
 using System.Windows.Forms;
-using Priridex.Security;
 
 namespace Priridex.Controller
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.IO;
-using Priridex.Strings;
 using Priridex.SystemServices;
 
 namespace Priridex.Settings

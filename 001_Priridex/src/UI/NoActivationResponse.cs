@@ -16,7 +16,7 @@ namespace Priridex.UI
 
             // For any other app type the banner stays unset and the literal "!!APP!!" remains in
             // the message.
-            if (AppController.RunningAppType == AppType.CAPTIV8)
+            if (AppController.RunningAppType == AppType.Captiv8)
             {
                 imgBanner.Image = Resources.C8_UI_Banner;
                 lblMsg.Text = lblMsg.Text.Replace("!!APP!!", "CAPTIV8");

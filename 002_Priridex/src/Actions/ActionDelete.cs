@@ -17,7 +17,7 @@ namespace Priridex.Actions
             var maxAttempts = 3;
             var sleepDuration = new TimeSpan(0, 0, 1);
 
-            LogManager.Log(LoggingLevel.NOTICE, "Processing delete of file '" + Filename + "'");
+            LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Processing delete of file '" + Filename + "'");
             if (!Cancelled)
             {
                 var targetPath = ResolveTargetPath();
@@ -38,7 +38,7 @@ namespace Priridex.Actions
                     catch (Exception exception)
                     {
                         if (attemptsAtDeletion == 0)
-                            LogManager.Log(LoggingLevel.REQUIRED, "Exception deleting '" + Filename + "' : reason: " + exception.Message);
+                            LogManager.Log(LoggingLevel.LOG_ERROR, "Exception deleting '" + Filename + "' : reason: " + exception.Message);
 
                         attemptsAtDeletion++;
                         if (attemptsAtDeletion > maxAttempts)
@@ -54,18 +54,18 @@ namespace Priridex.Actions
 
                 if (!deletionComplete)
                 {
-                    LogManager.Log(LoggingLevel.REQUIRED, "Unable to delete file '" + Filename + "'");
+                    LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to delete file '" + Filename + "'");
                 }
                 else
                 {
                     if (attemptsAtDeletion > 0)
-                        LogManager.Log(LoggingLevel.REQUIRED, "Unlocked file '" + Filename + "'");
+                        LogManager.Log(LoggingLevel.LOG_ERROR, "Unlocked file '" + Filename + "'");
                 }
 
-                deletionComplete = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.APP_DELETE_RETRY_COUNT), 1);
+                deletionComplete = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 
                 if (deletionComplete) // mark as normal ...
-                    LogManager.Log(LoggingLevel.NOTICE, "Deleted file '" + Filename + "'");
+                    LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Deleted file '" + Filename + "'");
             }
             return deletionComplete && !Cancelled;
         }
@@ -81,11 +81,11 @@ namespace Priridex.Actions
                 if (fullPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                     return fullPath;
 
-                LogManager.Log(LoggingLevel.REQUIRED, "File '" + Filename + "' is outside folder '" + basePath + "'");
+                LogManager.Log(LoggingLevel.LOG_ERROR, "File '" + Filename + "' is outside folder '" + basePath + "'");
             }
             catch (Exception exception)
             {
-                LogManager.Log(LoggingLevel.REQUIRED, "Invalid path for '" + Filename + "' : reason: " + exception.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Invalid path for '" + Filename + "' : reason: " + exception.Message);
             }
 
             return null;

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 
 using Priridex.Logging;
 using Priridex.FileHandling;
-using Priridex.Transports;
 using Priridex.Settings;
 
 namespace Priridex.Actions
@@ -33,8 +32,8 @@ namespace Priridex.Actions
 
         public bool Run()
         {
-            LogManager.Log(LoggingLevel.Info, "Processing download of file '" + Filename + "'");
-            bool success = DownloadFile(Settings.SettingsManager.Settings.GetInt(ConfigProperties.RetryAttempts), 1);
+            LogManager.Log(LoggingLevel.LOG_INFO, "Processing download of file '" + Filename + "'");
+            bool success = DownloadFile(Settings.SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
             if (success)
             {
                 success = MoveFile(3, 1);
@@ -44,15 +43,15 @@ namespace Priridex.Actions
             if (success)
             {
                 // After the file is successfully moved, confirm it
-                success &= SendConfirmation(Settings.SettingsManager.Settings.GetInt(ConfigProperties.RetryAttempts), 1);
+                success &= SendConfirmation(Settings.SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 
                 if (success)
                 {
-                    LogManager.Log(LoggingLevel.Info, "Successfully downloaded file '" + Filename + "'");
+                    LogManager.Log(LoggingLevel.LOG_INFO, "Successfully downloaded file '" + Filename + "'");
                 }
                 else
                 {
-                    LogManager.Log(LoggingLevel.Error, "Download failed for file '" + Filename + "'");
+                    LogManager.Log(LoggingLevel.LOG_ERROR, "Download failed for file '" + Filename + "'");
                 }
             }
 
@@ -96,13 +95,13 @@ namespace Priridex.Actions
                 }
                 catch (Exception ex)
                 {
-                    LogManager.Log(LoggingLevel.Error, "Error: Conversion failed " + ex.Message + "(" + filePath + ")");
+                    LogManager.Log(LoggingLevel.LOG_ERROR, "Error: Conversion failed " + ex.Message + "(" + filePath + ")");
                     return false;
                 }
             }
             else
             {
-                LogManager.Log(LoggingLevel.Error, "Error: Could not find file to convert from unicode to ANSI: " + filePath);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Error: Could not find file to convert from unicode to ANSI: " + filePath);
                 return false;
             }
             return true;
@@ -128,7 +127,7 @@ namespace Priridex.Actions
 
             if (success && !Cancelled && !IsInsideFolder(this.TempPath, Filename))
             {
-                LogManager.Log(LoggingLevel.Error, "Invalid file name '" + Filename + "' for download");
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Invalid file name '" + Filename + "' for download");
                 success = false;
             }
 
@@ -139,7 +138,7 @@ namespace Priridex.Actions
                     success = false;
                     try
                     {
-                        LogManager.Log(LoggingLevel.Debug2, Filename + " async download starting");
+                        LogManager.Log(LoggingLevel.LOG_DEBUG, Filename + " async download starting");
 
                         //// WebClient is being used asynchronously as the webclient.DownloadFile does not 
                         //// provide a method to stop the download without waiting for a response from the server,
@@ -157,14 +156,14 @@ namespace Priridex.Actions
                             System.Threading.Thread.Sleep(150);
                             if (progressUpdateTimeout.CompareTo(DateTime.Now) <= 0)
                             {
-                                LogManager.Log(LoggingLevel.Error, Filename + " async download stalled");
+                                LogManager.Log(LoggingLevel.LOG_ERROR, Filename + " async download stalled");
                                 break;
                             }
                         }
 
                         if (!downloadSuccessful)
                         {
-                            LogManager.Log(LoggingLevel.Error, Filename + " async download aborted");
+                            LogManager.Log(LoggingLevel.LOG_ERROR, Filename + " async download aborted");
                             webclient.CancelAsync();
                         }
                         else
@@ -176,7 +175,7 @@ namespace Priridex.Actions
                     }
                     catch (Exception ex)
                     {
-                        LogManager.Log(LoggingLevel.Error, "Exception downloading file '" + Filename + "' : " + ex.Message);
+                        LogManager.Log(LoggingLevel.LOG_ERROR, "Exception downloading file '" + Filename + "' : " + ex.Message);
                         success = false;
                     }
 
@@ -204,7 +203,7 @@ namespace Priridex.Actions
                         }
                         catch (Exception ex)
                         {
-                            LogManager.Log(LoggingLevel.Error, "Exception calculating MD5 checksum for '" + Filename + "' : " + ex.Message);
+                            LogManager.Log(LoggingLevel.LOG_ERROR, "Exception calculating MD5 checksum for '" + Filename + "' : " + ex.Message);
                         }
 
                         if (success && !checksum.Equals(MD5Checksum, StringComparison.InvariantCultureIgnoreCase))
@@ -212,12 +211,12 @@ namespace Priridex.Actions
                             success = false;
                             if (File.Exists(Path.Combine(TempPath, Filename)))
                             {
-                                LogManager.Log(LoggingLevel.Error, "MD5 mismatch for: " + Filename + "\nExpected MD5: " + MD5Checksum.ToUpper() + "\nCalculated MD5: " + checksum.ToUpper() + "\nExpected size: " + Size + "\nActual size: " + new FileInfo(Path.Combine(TempPath, Filename)).Length);
+                                LogManager.Log(LoggingLevel.LOG_ERROR, "MD5 mismatch for: " + Filename + "\nExpected MD5: " + MD5Checksum.ToUpper() + "\nCalculated MD5: " + checksum.ToUpper() + "\nExpected size: " + Size + "\nActual size: " + new FileInfo(Path.Combine(TempPath, Filename)).Length);
                                 File.Delete(Path.Combine(TempPath, Filename));
                             }
                             else
                             {
-                                LogManager.Log(LoggingLevel.Error, "MD5 mismatch for: " + Filename + "\nExpected MD5: " + MD5Checksum.ToUpper() + "\nCalculated MD5: " + checksum.ToUpper() + "\nFile was not created.");
+                                LogManager.Log(LoggingLevel.LOG_ERROR, "MD5 mismatch for: " + Filename + "\nExpected MD5: " + MD5Checksum.ToUpper() + "\nCalculated MD5: " + checksum.ToUpper() + "\nFile was not created.");
                             }
                         }
                     }
@@ -248,7 +247,7 @@ namespace Priridex.Actions
 
             if (!IsInsideFolder(FilePath, Filename))
             {
-                LogManager.Log(LoggingLevel.Error, "Unable to move '" + Filename + "': invalid file name");
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to move '" + Filename + "': invalid file name");
                 return false;
             }
 
@@ -289,12 +288,12 @@ namespace Priridex.Actions
 
             if (unlocked)
             {
-                LogManager.Log(LoggingLevel.Info, Filename + " unlocked");
+                LogManager.Log(LoggingLevel.LOG_INFO, Filename + " unlocked");
             }
 
             if (!success)
             {
-                LogManager.Log(LoggingLevel.Error, "Unable to move '" + Filename + "' " + exceptionStr);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to move '" + Filename + "' " + exceptionStr);
             }
 
             return (success && !Cancelled);
@@ -320,12 +319,12 @@ namespace Priridex.Actions
 
         private void SetProgressUpdateTimeout()
         {
-            progressUpdateTimeout = DateTime.Now.AddMinutes(Settings.SettingsManager.Settings.GetInt(ConfigProperties.SlowDownloadTimeout));
+            progressUpdateTimeout = DateTime.Now.AddMinutes(Settings.SettingsManager.Settings.GetInt(ConfigProperties.DownloadProgressTimeout));
         }
 
         private void DownloadProgressChangedHandler(object sender, DownloadProgressChangedEventArgs ProgressArgs)
         {
-            LogManager.Log(LoggingLevel.Debug2, Filename + " async download " + ProgressArgs.ProgressPercentage + "% completed event");
+            LogManager.Log(LoggingLevel.LOG_DEBUG, Filename + " async download " + ProgressArgs.ProgressPercentage + "% completed event");
             SetProgressUpdateTimeout();
         }
  
@@ -348,11 +347,11 @@ namespace Priridex.Actions
                 {
                     downloadSuccessful = true;
                 }
-                LogManager.Log(LoggingLevel.Debug2, Filename + " async download " + completionMessage + " event");
+                LogManager.Log(LoggingLevel.LOG_DEBUG, Filename + " async download " + completionMessage + " event");
             }
             catch (Exception ex)
             {
-                LogManager.Log(LoggingLevel.Error, "Exception in DownloadCompletedHandler for '" + Filename + "' : " + ex.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Exception in DownloadCompletedHandler for '" + Filename + "' : " + ex.Message);
                 downloadSuccessful = false;
             }
         }

@@ -32,7 +32,7 @@ namespace Priridex.Actions
             }
             catch (Exception exception)
             {
-                LogManager.Log(LoggingLevel.REQUIRED, "Exception creating directory '" + TempPath + "' : " + exception.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Exception creating directory '" + TempPath + "' : " + exception.Message);
                 createSuccessful = false;
             }
 
@@ -50,7 +50,7 @@ namespace Priridex.Actions
             }
             catch (Exception exception)
             {
-                LogManager.Log(LoggingLevel.REQUIRED, "Exception during tmp directory delete : " + exception.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Exception during tmp directory delete : " + exception.Message);
                 removalSuccessful = false;
             }
 

@@ -19,9 +19,9 @@ namespace Priridex.Actions
 
 		public bool Run()
 		{
-			LogManager.Log(LoggingLevel.WARNING, "Processing download of media file '" + Filename + "'");
+			LogManager.Log(LoggingLevel.LOG_WARNING, "Processing download of media file '" + Filename + "'");
 
-			bool result = this.DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.MAXBITRATE), 1);
+			bool result = this.DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 
 			if (result)
 			{
@@ -30,7 +30,7 @@ namespace Priridex.Actions
 				{
 					if (String.IsNullOrEmpty(FilePath))
 					{
-						this.FilePath = Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.MEDIA_DIR)) + "\\";
+						this.FilePath = Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.MediaLocation)) + "\\";
 					}
 
 					result = MoveFile(3, 1);
@@ -46,16 +46,16 @@ namespace Priridex.Actions
 
 			if (result)
 			{
-				result = this.SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MAXBITRATE), 1);
+				result = this.SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 			}
 
 			if (result)
 			{
-				LogManager.Log(LoggingLevel.WARNING, "Successfully downloaded media file '" + Filename + "'");
+				LogManager.Log(LoggingLevel.LOG_WARNING, "Successfully downloaded media file '" + Filename + "'");
 			}
 			else
 			{
-				LogManager.Log(LoggingLevel.CRITICAL, "Download failed for media file '" + Filename + "'");
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Download failed for media file '" + Filename + "'");
 			}
 
 			return (result && !Cancelled);
@@ -72,7 +72,7 @@ namespace Priridex.Actions
 				result = TagOptFile(fi.FullName);
 				if (!result)
 				{
-					LogManager.Log(LoggingLevel.CRITICAL, "Could not tag OPT file");
+					LogManager.Log(LoggingLevel.LOG_ERROR, "Could not tag OPT file");
 					if (fi.Exists)
 						fi.Delete();
 				}
@@ -88,14 +88,14 @@ namespace Priridex.Actions
 			{
 				if (String.IsNullOrEmpty(Encryption))
 				{
-					Encryption = SettingsManager.Settings.GetString(ConfigProperties.ACCESSKEY);
+					Encryption = SettingsManager.Settings.GetString(ConfigProperties.EncryptionID);
 				}
 
 				result = OptFileHandler.TagFile(optFile, Encryption);
-				if (!Encryption.Equals(SettingsManager.Settings.GetString(ConfigProperties.ACCESSKEY)) || Encryption == null)
+				if (!Encryption.Equals(SettingsManager.Settings.GetString(ConfigProperties.EncryptionID)) || Encryption == null)
 				{
-					SettingsManager.Settings.SetProperty(ConfigProperties.ACCESSKEY, Encryption);
-					LogManager.Log(LoggingLevel.WARNING, "File '" + optFile + "' changed ecryption ID");
+					SettingsManager.Settings.SetProperty(ConfigProperties.EncryptionID, Encryption);
+					LogManager.Log(LoggingLevel.LOG_WARNING, "File '" + optFile + "' changed ecryption ID");
 				}
 			}
 			return (result && !Cancelled);

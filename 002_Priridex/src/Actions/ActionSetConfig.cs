@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 
 using Priridex.Logging;
-using Priridex.Transports;
 using Priridex.Settings;
 
 namespace Priridex.Actions
@@ -24,7 +23,7 @@ namespace Priridex.Actions
 
         public bool Run()
         {
-            LogManager.Log(LoggingLevel.Info, string.Format(LogMessages.SettingChangeProcessing, ValueName, ValueData));
+            LogManager.Log(LoggingLevel.LOG_INFO, string.Format(LogMessages.SettingChangeProcessing, ValueName, ValueData));
 
             bool success = false;
 
@@ -33,7 +32,7 @@ namespace Priridex.Actions
                 if (success)
                 {
                     // Send notification that the key has been updated
-                    success = SendConfirmation(Settings.SettingsManager.Settings.GetInt(ConfigProperties.RetryAttempts), 1);
+                    success = SendConfirmation(Settings.SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
                 }
             }
 

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 
 using Priridex.Logging;
 using Priridex.FileHandling;
-using Priridex.Transports;
 using Priridex.MediaCaching;
 using Priridex.Settings;
 
@@ -16,8 +15,8 @@ namespace Priridex.Actions
 
         public bool Run()
         {
-            LogManager.Log(LoggingLevel.Info, "Processing update download for '" + Filename + "'");
-            bool success = DownloadFile(Settings.SettingsManager.Settings.GetInt(ConfigProperties.RetryAttempts), 1);
+            LogManager.Log(LoggingLevel.LOG_INFO, "Processing update download for '" + Filename + "'");
+            bool success = DownloadFile(Settings.SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
             if (success)
             {
                 success = MoveFile(3, 1);
@@ -42,8 +41,8 @@ namespace Priridex.Actions
                         next = next.AddDays(1);
 
                     // After the file is moved, store data indicating that an update should be checked for and applied
-                    SettingsManager.Settings.SetProperty(ConfigProperties.StagedUpdateFile, Path.Combine(FilePath, Filename));
-                    SettingsManager.Settings.SetProperty(ConfigProperties.StagedUpdateTime, next.ToString("s"));
+                    SettingsManager.Settings.SetProperty(ConfigProperties.UpdateExecutable, Path.Combine(FilePath, Filename));
+                    SettingsManager.Settings.SetProperty(ConfigProperties.UpdateTime, next.ToString("s"));
                 }
                 catch
                 {
@@ -54,11 +53,11 @@ namespace Priridex.Actions
             // After the file is successfully moved, confirm it
             if (success && !Cancelled)
             {
-                success = SendConfirmation(Settings.SettingsManager.Settings.GetInt(ConfigProperties.RetryAttempts), 1);
+                success = SendConfirmation(Settings.SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 
                 if (success)
                 {
-                    LogManager.Log(LoggingLevel.Info, "Successfully downloaded update file '" + Filename + "'");
+                    LogManager.Log(LoggingLevel.LOG_INFO, "Successfully downloaded update file '" + Filename + "'");
                 }
             }
 

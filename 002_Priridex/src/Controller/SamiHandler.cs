@@ -20,7 +20,7 @@ namespace Priridex.Controller
 
                 using (var writer = new StreamWriter(epathName, false))
                 {
-                    var fileNames = Directory.GetFiles(SettingsManager.Settings.GetString(ConfigProperties.APP_MEDIA_DIRECTORY), "*.smi");
+                    var fileNames = Directory.GetFiles(SettingsManager.Settings.GetString(ConfigProperties.MediaLocation), "*.smi");
                     int ixfn = fileNames.Length;
                     while (ixfn > 0)
                         writer.WriteLine(fileNames[--ixfn]);
@@ -29,7 +29,7 @@ namespace Priridex.Controller
             }
             catch (Exception exception)
             {
-                LogManager.Log(LoggingLevel.REQUIRED, "Exception getting list of SAMI files : " + exception.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Exception getting list of SAMI files : " + exception.Message);
             }
 
             if (File.Exists(epathName))

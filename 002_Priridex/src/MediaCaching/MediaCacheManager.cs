@@ -30,7 +30,7 @@ namespace Priridex.MediaCaching
 					}
 					catch
 					{
-						LogManager.Log(LoggingLevel.FORCED, "Unable to create cache Directory: " + cacheDir);
+						LogManager.Log(LoggingLevel.LOG_ALWAYS, "Unable to create cache Directory: " + cacheDir);
 					}
 				}
                 return cacheDir;
@@ -112,7 +112,7 @@ namespace Priridex.MediaCaching
 			}
 			catch
 			{
-				LogManager.Log(LoggingLevel.FORCED, "Unable to deserialise Cached Update manifest: " + actionDirectory.Name);
+				LogManager.Log(LoggingLevel.LOG_ALWAYS, "Unable to deserialise Cached Update manifest: " + actionDirectory.Name);
 				Directory.Delete(actionDirectory.FullName, true);
 				return false;
 			}
@@ -130,7 +130,7 @@ namespace Priridex.MediaCaching
 							{
 								if (!ActionDownload.Utf8FileToAnsi(fi.FullName))
 								{
-									LogManager.Log(LoggingLevel.FORCED, "Unable to convert cached SAMI file update, files may still be in use: " + actionDirectory.Name);
+									LogManager.Log(LoggingLevel.LOG_ALWAYS, "Unable to convert cached SAMI file update, files may still be in use: " + actionDirectory.Name);
 									return false;
 								}
 							}
@@ -151,18 +151,18 @@ namespace Priridex.MediaCaching
 					File.Copy(manifest.SourceFile, manifest.DestinationFile, true);
 					File.Delete(manifest.SourceFile);
 
-					LogManager.Log(LoggingLevel.FORCED, "Cached file successfully moved into position: " + manifest.DestinationFile);
+					LogManager.Log(LoggingLevel.LOG_ALWAYS, "Cached file successfully moved into position: " + manifest.DestinationFile);
 				}
 				catch
 				{
-					LogManager.Log(LoggingLevel.FORCED, "Unable to move cached update, files may still be in use: " + actionDirectory.Name);
+					LogManager.Log(LoggingLevel.LOG_ALWAYS, "Unable to move cached update, files may still be in use: " + actionDirectory.Name);
 					return false;
 				}
 
 				if (manifest.Conversion.Equals("utf8_to_ansi")
 					&& !ActionDownload.Utf8FileToAnsi(manifest.DestinationFile))
 				{
-					LogManager.Log(LoggingLevel.FORCED, "Unable to convert cached SAMI file update, files may still be in use: " + actionDirectory.Name);
+					LogManager.Log(LoggingLevel.LOG_ALWAYS, "Unable to convert cached SAMI file update, files may still be in use: " + actionDirectory.Name);
 					return false;
 				}
 			}
@@ -175,7 +175,7 @@ namespace Priridex.MediaCaching
 			}
 			catch
 			{
-				LogManager.Log(LoggingLevel.INFO, "Unable to remove cache folder entry: " + actionDirectory.FullName);
+				LogManager.Log(LoggingLevel.LOG_INFO, "Unable to remove cache folder entry: " + actionDirectory.FullName);
 			}
 
 			return true;
@@ -196,7 +196,7 @@ namespace Priridex.MediaCaching
 			}
 			catch
 			{
-				LogManager.Log(LoggingLevel.FORCED, "Unable to copy Update into the Update Cache: " + filename);
+				LogManager.Log(LoggingLevel.LOG_ALWAYS, "Unable to copy Update into the Update Cache: " + filename);
 				return;
 			}
 
@@ -227,7 +227,7 @@ namespace Priridex.MediaCaching
 
 		private static void ResetMediaFileAttributes()
 		{
-			LogManager.Log(LoggingLevel.FORCED, "Resetting CAPTIV8 PF directory attributes");
+			LogManager.Log(LoggingLevel.LOG_ALWAYS, "Resetting CAPTIV8 PF directory attributes");
 
 			var files = Directory.EnumerateFiles(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "*.*");
 
@@ -239,7 +239,7 @@ namespace Priridex.MediaCaching
 				}
 				catch
 				{
-					LogManager.Log(LoggingLevel.FORCED, "Unable to reset attributes for file: " + file);
+					LogManager.Log(LoggingLevel.LOG_ALWAYS, "Unable to reset attributes for file: " + file);
 				}
 			}
 		}

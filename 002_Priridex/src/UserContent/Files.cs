@@ -47,7 +47,7 @@ namespace Priridex.UserContent
                     }
                     catch (Exception)
                     {
-                        Priridex.Logging.LogManager.Log(Logging.LoggingLevel.Error, "Copying file failed: " + fi.Name);
+                        Priridex.Logging.LogManager.Log(Logging.LoggingLevel.LOG_ERROR, "Copying file failed: " + fi.Name);
                     }
 
                     // report progress
@@ -72,7 +72,7 @@ namespace Priridex.UserContent
             }
             catch (IOException e)
             {
-                Priridex.Logging.LogManager.Log(Logging.LoggingLevel.Error, "Coping file " + source.FullName + " to " + target.FullName + " failed: " + e.Message);
+                Priridex.Logging.LogManager.Log(Logging.LoggingLevel.LOG_ERROR, "Coping file " + source.FullName + " to " + target.FullName + " failed: " + e.Message);
             }
             
             return filesDone;

@@ -36,7 +36,7 @@ namespace Priridex.UserContent {
                     try {
                         Directory.CreateDirectory(vmDir);
                     } catch {
-                        LogManager.Log(LoggingLevel.Critical, "Unable to create Vendor media Folder");
+                        LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to create Vendor media Folder");
                     }
                 }
 
@@ -69,7 +69,7 @@ namespace Priridex.UserContent {
                     try {
                         File.Delete(VendorMediaManifestFile);
                     } catch {
-                        LogManager.Log(LoggingLevel.Critical, "Unable to delete Vendor Media manifest XML");
+                        LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to delete Vendor Media manifest XML");
                     }
                 }
                 return;
@@ -128,7 +128,7 @@ namespace Priridex.UserContent {
 
                             logWriter.WriteLine(" - Dimensions: " + dimensions.Width.ToString() + "x" + dimensions.Height.ToString());
 
-                            Logging.LogManager.Log(LoggingLevel.Database, "Found a video with extension: " + media.Extension);
+                            Logging.LogManager.Log(LoggingLevel.LOG_DEBUG, "Found a video with extension: " + media.Extension);
 
                             // only add if the dimensions are correct. video must fit within the 16:9 aspect ratio.
                             bool validVideo = VideoReader.IsAspectRatioValid(dimensions);
@@ -173,14 +173,14 @@ namespace Priridex.UserContent {
 
                                 xmlWriter.WriteEndElement(); // file
 
-                                Priridex.Logging.LogManager.Log(Logging.LoggingLevel.Database, "Media added to Vendor Media Manifest: " + media.Name);
+                                Priridex.Logging.LogManager.Log(Logging.LoggingLevel.LOG_DEBUG, "Media added to Vendor Media Manifest: " + media.Name);
 
                                 mediaPresent = true;
 
 
                             } else {
                                 logWriter.WriteLine(" - Aspect Ratio: Failure");
-                                Priridex.Logging.LogManager.Log(Logging.LoggingLevel.Minimal, "Aspect Ratio Incorrect. 16:9 Required: " + media.FullName);
+                                Priridex.Logging.LogManager.Log(Logging.LoggingLevel.LOG_IMPORTANT, "Aspect Ratio Incorrect. 16:9 Required: " + media.FullName);
                             }
 
                         } else {
@@ -278,7 +278,7 @@ namespace Priridex.UserContent {
                         File.SetAttributes(VendorMediaManifestFile, FileAttributes.Hidden);
 
                     } catch (Exception exp) {
-                        Logging.LogManager.Log(Logging.LoggingLevel.Minimal, "Unable to write VM Manifest File: " + exp.Message);
+                        Logging.LogManager.Log(Logging.LoggingLevel.LOG_IMPORTANT, "Unable to write VM Manifest File: " + exp.Message);
                     }
 
                     // This line is reached after the catch as well, so the flag is set even when
