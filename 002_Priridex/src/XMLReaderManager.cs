@@ -4,6 +4,7 @@ using System.Xml.Schema;
 using Priridex.Actions;
 using Priridex.FileHandling;
 using Priridex.Logging;
+using Priridex.Settings;
 using System.IO;
 using System.Windows.Forms;
 
@@ -102,7 +103,7 @@ namespace Priridex
             try
             {
                 XmlReaderSettings settings = new XmlReaderSettings();
-                XmlTextReader fileReader = new XmlTextReader(@"http://updates.example/updateXML.xsd");
+                XmlTextReader fileReader = new XmlTextReader(SettingsManager.Settings.GetString(ConfigProperties.ActionListSchemaURI));
                 XmlSchema schema = XmlSchema.Read(fileReader, ValidationCallBack);
                 settings.Schemas.Add(schema);
                 settings.ValidationType = ValidationType.Schema;
@@ -169,7 +170,7 @@ namespace Priridex
                                 parentNode = currentNode;
                                 currentNode = ACCESSURL;
                             }
-                            else if ((xmlValidator.Name.ToUpper().Equals(RESPONSEURL)) && ((currentNode.Equals(MEDIADOWNLOAD)) || (currentNode.Equals(UPDATEDOWNLOAD)) || (currentNode.Equals(FILEDOWNLOAD)) || (currentNode.Equals(FILEDELETE))))
+                            else if ((xmlValidator.Name.ToUpper().Equals(RESPONSEURL)) && ((currentNode.Equals(MEDIADOWNLOAD)) || (currentNode.Equals(UPDATEDOWNLOAD)) || (currentNode.Equals(FILEDOWNLOAD)) || (currentNode.Equals(FILEDELETE)) || (currentNode.Equals(SETCONFIG))))
                             {
                                 parentNode = currentNode;
                                 currentNode = RESPONSEURL;
@@ -193,6 +194,11 @@ namespace Priridex
                             {
                                 parentNode = currentNode;
                                 currentNode = CONVERSION;
+                            }
+                            else if ((xmlValidator.Name.ToUpper().Equals(ENCRYPTION)) && (currentNode.Equals(MEDIADOWNLOAD)))
+                            {
+                                parentNode = currentNode;
+                                currentNode = ENCRYPTION;
                             }
                             else if ((xmlValidator.Name.ToUpper().Equals(ACTIONTIME)) && (currentNode.Equals(UPDATEDOWNLOAD)))
                             {

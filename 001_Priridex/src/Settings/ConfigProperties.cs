@@ -58,6 +58,7 @@ namespace Priridex.Settings
         [Description("String")]InstallType,
         [Description("Encrypted")]LicenseExpiryDate,
         [Description("String")]Captiv8StartPage,
-        [Description("String")]Captiv8MinimalSplashLocation
+        [Description("String")]Captiv8MinimalSplashLocation,
+        [Description("String")]ActionListSchemaURI
     }
 }

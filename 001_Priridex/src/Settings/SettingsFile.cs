@@ -76,6 +76,7 @@ namespace Priridex.Settings
             SetProperty(ConfigProperties.LicenseExpiryDate, "");
             SetProperty(ConfigProperties.Captiv8StartPage, "index.html");
             SetProperty(ConfigProperties.Captiv8MinimalSplashLocation, "splash_NoWWW.png");
+            SetProperty(ConfigProperties.ActionListSchemaURI, "http://updates.example/updateXML.xsd");
 
             SaveSettings();
         }

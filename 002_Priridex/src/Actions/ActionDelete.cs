@@ -62,7 +62,8 @@ namespace Priridex.Actions
                         LogManager.Log(LoggingLevel.LOG_ERROR, "Unlocked file '" + Filename + "'");
                 }
 
-                deletionComplete = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
+                if (deletionComplete)
+                    deletionComplete = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 
                 if (deletionComplete) // mark as normal ...
                     LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Deleted file '" + Filename + "'");

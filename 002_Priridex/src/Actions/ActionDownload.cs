@@ -20,6 +20,7 @@ namespace Priridex.Actions
         public ActionDownload() : base()
         {
             AccessUrl = String.Empty;
+            Conversion = String.Empty;
             Size = 0;
             MD5Checksum = String.Empty;
             downloadSuccessful = false;

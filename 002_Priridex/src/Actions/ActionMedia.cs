@@ -36,7 +36,7 @@ namespace Priridex.Actions
 					result = MoveFile(3, 1);
 					if (!result)
 					{
-						MediaCacheManager.CreateCacheEntry(this, FilePath);
+						MediaCacheManager.CreateCacheEntry(this, TempPath + Filename);
 						result = true; // Better luck next time!
 					}
 				}

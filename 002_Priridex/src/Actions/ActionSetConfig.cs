@@ -29,6 +29,17 @@ namespace Priridex.Actions
 
             if (!Cancelled)
             {
+                ConfigProperties key;
+                if (Enum.TryParse(ValueName, out key) && Enum.IsDefined(typeof(ConfigProperties), key))
+                {
+                    SettingsManager.Settings.SetProperty(key, ValueData);
+                    success = true;
+                }
+                else
+                {
+                    LogManager.Log(LoggingLevel.LOG_ERROR, "Unknown setting '" + ValueName + "'");
+                }
+
                 if (success)
                 {
                     // Send notification that the key has been updated

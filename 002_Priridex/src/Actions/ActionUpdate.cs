@@ -22,7 +22,7 @@ namespace Priridex.Actions
                 success = MoveFile(3, 1);
                 if (!success)
                 {
-                    MediaCacheManager.CreateCacheEntry(this, this.FilePath);
+                    MediaCacheManager.CreateCacheEntry(this, TempPath + Filename);
                     success = true;
                 }
             }

@@ -162,11 +162,11 @@ namespace Priridex.UserContent {
                                 xmlWriter.WriteStartElement("video_dimensions");
 
                                 xmlWriter.WriteStartElement("height");
-                                xmlWriter.WriteString(dimensions.Width.ToString());
+                                xmlWriter.WriteString(dimensions.Height.ToString());
                                 xmlWriter.WriteEndElement();
 
                                 xmlWriter.WriteStartElement("width");
-                                xmlWriter.WriteString(dimensions.Height.ToString());
+                                xmlWriter.WriteString(dimensions.Width.ToString());
                                 xmlWriter.WriteEndElement();
 
                                 xmlWriter.WriteEndElement(); // video dimensions
