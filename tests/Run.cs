@@ -51,10 +51,10 @@ namespace Priridex.Tests
         }
 
         /// <summary>
-        /// Starts the program and returns its console output once it exits, or once a line holding
-        /// until appears (then the process is ended), or after timeoutSeconds.
+        /// Starts the program and returns its console output once it exits, once a line holding
+        /// until appears or done() holds (then the process is ended), or after timeoutSeconds.
         /// </summary>
-        public static string Program(string exe, string arguments, string until = null, int timeoutSeconds = 120, string stubsLog = null)
+        public static string Program(string exe, string arguments, string until = null, int timeoutSeconds = 120, string stubsLog = null, Func<bool> done = null)
         {
             var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments)
             {
@@ -76,10 +76,19 @@ namespace Priridex.Tests
                     if (e.Data == null || (until != null && e.Data.Contains(until))) seen.Set();
                 };
                 process.BeginOutputReadLine();
-                seen.Wait(TimeSpan.FromSeconds(timeoutSeconds));
-                if (!process.HasExited)
+                DateTime end = DateTime.Now.AddSeconds(timeoutSeconds);
+                while (!seen.Wait(200) && DateTime.Now < end && (done == null || !done()))
+                {
+                }
+                try
+                {
                     process.Kill();
-                process.WaitForExit();
+                }
+                catch (Exception)
+                {
+                    // It has already exited
+                }
+                process.WaitForExit(10000);
             }
             lock (output) return output.ToString();
         }

@@ -92,7 +92,7 @@ namespace Priridex
                 // /DEBUG only lowers the log level and then runs normally.
                 LogManager.MinimumLoggingLevel = LoggingLevel.LOG_DEBUG;
             }
-            else if (cmd.Equals("/TAG "))
+            else if (cmd.Equals("/TAG"))
             {
                 string tagParam = string.Empty, filePath = string.Empty, tagName = string.Empty;
                 
