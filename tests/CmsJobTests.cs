@@ -23,7 +23,9 @@ namespace Priridex.Tests
         {
             SettingsManager.Settings.CreateDefault();
             SettingsManager.Settings.SetProperty(ConfigProperties.ActionListSchemaURI, Path.Combine(Run.BinFolder, "updateXML.xsd"));
-            SettingsManager.Settings.SetProperty(ConfigProperties.MaxCommsRetries, 1);
+            // More than one try: a download whose completion event comes after the client stops
+            // being busy counts as aborted and is tried again
+            SettingsManager.Settings.SetProperty(ConfigProperties.MaxCommsRetries, 3);
             SettingsManager.Settings.SetProperty(ConfigProperties.evveLorContentDomain, cms.Url);
         }
 
