@@ -1,10 +1,10 @@
 using System;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Priridex.Logging;
 using Priridex.Properties;
 using Priridex.Settings;
+using Priridex.UserContent;
 
 namespace Priridex.UI
 {
@@ -25,7 +25,7 @@ namespace Priridex.UI
                 FormBorderStyle = FormBorderStyle.Sizable;
             }
             webBrowser.NavigateError += webBrowser_NavigateError;
-            webBrowser.Navigate(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.evveLorSplashURI)));
+            webBrowser.Navigate(Files.ResolveRelativePath(SettingsManager.Settings.GetString(ConfigProperties.evveLorSplashURI)));
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace Priridex.UI
             LogManager.Log(LoggingLevel.LOG_ERROR, "Navigation error " + e.StatusCode + " for " + e.Url);
             navErrorVisible = true;
             e.Cancel = true;
-            webBrowser.Navigate(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.evveLorNoWebCommsURI)));
+            webBrowser.Navigate(Files.ResolveRelativePath(SettingsManager.Settings.GetString(ConfigProperties.evveLorNoWebCommsURI)));
         }
     }
 
