@@ -41,6 +41,8 @@ namespace Priridex.Tests
         [Fact]
         public void InstallWritesDefaultsAndCallsTheInstallTools()
         {
+            Directory.CreateDirectory(Path.Combine(folder, "Codec"));
+            File.Copy(Path.Combine(Run.Root, "stubs", "Codec", "Xvid.exe"), Path.Combine(folder, "Codec", "Xvid.exe"));
             Player("/INSTALL");
 
             Assert.Equal(MachineUID.GetMachineUID(), Setting("MacUID"));
@@ -50,6 +52,8 @@ namespace Priridex.Tests
             string calls = File.ReadAllText(Path.Combine(folder, "calls.log"));
             Assert.Contains("cacls.exe " + folder, calls);
             Assert.Contains("sdbinst -q " + folder, calls);
+            Assert.Contains("Xvid.exe --mode unattended", calls);
+            Assert.DoesNotContain("Codec installation exception", Log);
         }
 
         [Fact]
