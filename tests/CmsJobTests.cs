@@ -23,9 +23,8 @@ namespace Priridex.Tests
         {
             SettingsManager.Settings.CreateDefault();
             SettingsManager.Settings.SetProperty(ConfigProperties.ActionListSchemaURI, Path.Combine(Run.BinFolder, "updateXML.xsd"));
-            // More than one try: a download whose completion event comes after the client stops
-            // being busy counts as aborted and is tried again
-            SettingsManager.Settings.SetProperty(ConfigProperties.MaxCommsRetries, 3);
+            // One try: a good download has to count the first time
+            SettingsManager.Settings.SetProperty(ConfigProperties.MaxCommsRetries, 1);
             SettingsManager.Settings.SetProperty(ConfigProperties.evveLorContentDomain, cms.Url);
         }
 
@@ -79,15 +78,30 @@ namespace Priridex.Tests
             WriteAvi(Path.Combine(VendorMedia.VendorMediaDirectory, "wide.avi"), 640, 360);
             WriteAvi(Path.Combine(VendorMedia.VendorMediaDirectory, "narrow.avi"), 640, 480);
             VendorMedia.ScanRequired = true;
+            File.WriteAllText(MediaCacheManager.CacheXML, "<cached_update />");
 
+            // An upload that fails keeps the cache report and the manifest for the next one
+            SettingsManager.Settings.SetProperty(ConfigProperties.evveLorContentDomain, "http://127.0.0.1:" + TestCms.FreePort() + "/");
+            Comm.SendXmlDoc();
+            Assert.True(File.Exists(MediaCacheManager.CacheXML));
+
+            SettingsManager.Settings.SetProperty(ConfigProperties.evveLorContentDomain, cms.Url);
+            cms.Lay("/status/CODE", "received");
             Comm.SendXmlDoc();
 
             string upload = cms.Requests.Single(r => r.StartsWith("POST /status/CODE "));
+            Assert.Contains("<cached_update />", upload);
+            Assert.False(File.Exists(MediaCacheManager.CacheXML));
             Assert.Contains("<Key>KEY0123456789ABCDEF</Key>", upload);
             Assert.Contains("<Height>" + Screen.PrimaryScreen.Bounds.Height + "</Height><Width>" + Screen.PrimaryScreen.Bounds.Width + "</Width>", upload);
             Assert.Contains("<file_name>wide.avi</file_name>", upload);
             Assert.Contains("<height>360</height><width>640</width>", upload);
             Assert.DoesNotContain("narrow.avi", upload);
+
+            // Each upload gives its connection back, so later ones get through
+            for (int i = 0; i < 3; i++)
+                Comm.SendXmlDoc();
+            Assert.Equal(4, cms.Requests.Count(r => r.StartsWith("POST /status/CODE ")));
         }
 
         [Fact]

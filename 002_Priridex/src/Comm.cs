@@ -111,7 +111,6 @@ namespace Priridex
 			if (File.Exists(MediaCacheManager.CacheXML))
 			{
 				writer.WriteRaw(File.ReadAllText(MediaCacheManager.CacheXML));
-				File.Delete(MediaCacheManager.CacheXML);
 			}
 
 			writer.WriteEndElement();
@@ -168,12 +167,14 @@ namespace Priridex
 
 						if (webResponse.StatusCode == HttpStatusCode.OK)
 						{
+							File.Delete(MediaCacheManager.CacheXML); // sent: the cache report is done
 							if (webResponse.ContentLength > 0)
 							{
 								System.IO.Stream m_responseStream = webResponse.GetResponseStream();
 								byte[] receiveBuffer = new byte[webResponse.ContentLength];
 
-								m_responseStream.Read(receiveBuffer, 0, (int)webResponse.ContentLength);
+								for (int read = 0, got = 1; read < receiveBuffer.Length && got > 0; read += got)
+									got = m_responseStream.Read(receiveBuffer, read, receiveBuffer.Length - read);
 
 								string response = Encoding.UTF8.GetString(receiveBuffer);
 
@@ -189,10 +190,12 @@ namespace Priridex
 								LogManager.Log(LoggingLevel.LOG_WARNING, "Command Upload Success: OK Response from CMS");
 							}
 						}
+						webResponse.Close();
 					} //try
 					catch (Exception ex)
 					{
 						LogManager.Log(LoggingLevel.LOG_ERROR, "Exception in HTTP upload: " + ex.Message);
+						sentVmManifest = false; // not sent: the next upload carries the manifest again
 					}
 				}
 			}

@@ -72,6 +72,7 @@ namespace Priridex
             catch (Exception ex)
             {
                 LogManager.Log(LoggingLevel.LOG_ERROR, "Error loading XML: " + ex.Message);
+                return string.Empty;
             }
 
             if (null != document)
@@ -105,11 +106,12 @@ namespace Priridex
                 XmlReaderSettings settings = new XmlReaderSettings();
                 XmlTextReader fileReader = new XmlTextReader(SettingsManager.Settings.GetString(ConfigProperties.ActionListSchemaURI));
                 XmlSchema schema = XmlSchema.Read(fileReader, ValidationCallBack);
+                fileReader.Close();
                 settings.Schemas.Add(schema);
                 settings.ValidationType = ValidationType.Schema;
-                settings.ValidationFlags = XmlSchemaValidationFlags.ProcessSchemaLocation;
-                settings.ValidationFlags = XmlSchemaValidationFlags.ReportValidationWarnings;
-                settings.ProhibitDtd = false;
+                settings.ValidationFlags |= XmlSchemaValidationFlags.ProcessSchemaLocation;
+                settings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
+                settings.DtdProcessing = DtdProcessing.Prohibit;
                 settings.XmlResolver = null;
                 settings.ValidationEventHandler += ValidationEvent;
                 StringReader sr = new StringReader(xml);

@@ -15,6 +15,7 @@ namespace Priridex.Actions
     public class ActionDownload : ActionFile
     {
         private bool downloadSuccessful;
+        private bool downloadCompleted;
         private DateTime progressUpdateTimeout;
 
         public ActionDownload() : base()
@@ -145,14 +146,17 @@ namespace Priridex.Actions
                         //// provide a method to stop the download without waiting for a response from the server,
                         //// which can take an unusually long time if the network is busy.
                         downloadSuccessful = false;
+                        downloadCompleted = false;
 
+                        Uri accessUri = new System.Uri(this.AccessUrl);
                         WebClient webclient = new WebClient();
                         webclient.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadCompletedHandler);
                         webclient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(DownloadProgressChangedHandler);
-                        Uri accessUri = new System.Uri(this.AccessUrl);
                         webclient.DownloadFileAsync(accessUri, Path.Combine(this.TempPath, Filename));
                         this.SetProgressUpdateTimeout();
-                        while (webclient.IsBusy && (!downloadSuccessful) && (!Cancelled))
+                        // The client stops being busy before its completion event has run, so the
+                        // wait is for the event itself.
+                        while ((!downloadCompleted) && (!Cancelled))
                         {
                             System.Threading.Thread.Sleep(150);
                             if (progressUpdateTimeout.CompareTo(DateTime.Now) <= 0)
@@ -355,6 +359,7 @@ namespace Priridex.Actions
                 LogManager.Log(LoggingLevel.LOG_ERROR, "Exception in DownloadCompletedHandler for '" + Filename + "' : " + ex.Message);
                 downloadSuccessful = false;
             }
+            downloadCompleted = true;
         }
     }
 }

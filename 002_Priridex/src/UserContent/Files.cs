@@ -43,7 +43,6 @@ namespace Priridex.UserContent
                     {
                         // Overwrite files
                         fi.CopyTo(Path.Combine(target.ToString(), fi.Name), true);
-                        fi.Delete();
                     }
                     catch (Exception)
                     {

@@ -93,8 +93,7 @@ namespace Priridex.UserContent {
             xmlSettings.ConformanceLevel = ConformanceLevel.Fragment;
 
             // create the log file for debugging
-            TextWriter logWriter = File.CreateText(Path.Combine(AppController.ApplicationFolder, "vmLog.log"));
-
+            using (TextWriter logWriter = File.CreateText(Path.Combine(AppController.ApplicationFolder, "vmLog.log")))
             using (MemoryStream outputStream = new MemoryStream()) {
 
                 using (XmlWriter xmlWriter = XmlWriter.Create(outputStream, xmlSettings)) {
@@ -119,7 +118,7 @@ namespace Priridex.UserContent {
                         logWriter.WriteLine("Testing File: " + media.Name);
 
                         // only video files are added to the xml file
-                        if (media.Extension == ".avi" || media.Extension == ".wmv" || media.Extension == ".mp4" || media.Extension == ".m4v" || media.Extension == ".mov") {
+                        if (new[] { ".avi", ".wmv", ".mp4", ".m4v", ".mov" }.Contains(media.Extension, StringComparer.OrdinalIgnoreCase)) {
 
                             logWriter.WriteLine(" - Extension: Success");
 
@@ -274,16 +273,13 @@ namespace Priridex.UserContent {
                     // to true upon the change being accepted because the manifest was written
                     try {
                         File.WriteAllText(VendorMediaManifestFile, xmlPayload);
+                        VendorMediaFolderUpdated = true;
                         // set the attributes to hidden
                         File.SetAttributes(VendorMediaManifestFile, FileAttributes.Hidden);
 
                     } catch (Exception exp) {
                         Logging.LogManager.Log(Logging.LoggingLevel.LOG_IMPORTANT, "Unable to write VM Manifest File: " + exp.Message);
                     }
-
-                    // This line is reached after the catch as well, so the flag is set even when
-                    // the write threw.
-                    VendorMediaFolderUpdated = true;
                 }
             }
 
