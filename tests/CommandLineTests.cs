@@ -72,6 +72,11 @@ namespace Priridex.Tests
             Player("/TAG + \"" + media + "\" SHORT");
             Assert.Contains("Media tag too short", Log);
             Assert.Equal(new byte[2048], File.ReadAllBytes(media));
+
+            byte[] untagged = Enumerable.Range(1, 2048).Select(i => (byte)i).ToArray();
+            File.WriteAllBytes(media, untagged);
+            Player("/TAG - \"" + media + "\"");
+            Assert.Equal(untagged, File.ReadAllBytes(media));
         }
 
         [Fact]

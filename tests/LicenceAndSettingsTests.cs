@@ -46,6 +46,10 @@ namespace Priridex.Tests
             }
             Assert.Equal("http://old-cms/", SettingsManager.Settings.GetString(ConfigProperties.evveLorContentDomain));
             Assert.Equal(42, SettingsManager.Settings.GetInt(ConfigProperties.ActionRequestPeriod));
+
+            Registry.LocalMachine.CreateSubKey(branchName).Close();
+            new RegistryStore().DeleteAll();
+            Assert.Null(Registry.LocalMachine.OpenSubKey(branchName));
         }
     }
 }

@@ -22,8 +22,8 @@ namespace Priridex.FileHandling
         /// </summary>
         public static void InstallOptPermissions()
         {
-            Process p = Process.Start("regedit.exe", "/s \"" + Path.Combine(AppController.ApplicationFolder, "OptPermissions.reg") + "\"");
-            p.WaitForExit();
+            using (Process p = Process.Start("regedit.exe", "/s \"" + Path.Combine(AppController.ApplicationFolder, "OptPermissions.reg") + "\""))
+                p.WaitForExit();
         }
 
         /// <summary>
@@ -210,9 +210,6 @@ namespace Priridex.FileHandling
 
                         if (result == true)
                         {
-                            // The key bytes are zeroed even if the marker check below fails.
-                            Array.Clear(decryptionData, 0, Properties.Settings.Default.EncryptionLength);
-
                             ASCIIEncoding asen = new ASCIIEncoding();
                             byte[] markerstuff = asen.GetBytes(Properties.Settings.Default.PriridexMarker);
 
@@ -226,13 +223,21 @@ namespace Priridex.FileHandling
 
                             if (index == Properties.Settings.Default.PriridexMarker.Length)
                             {
-                                // Only a header that carries the marker has everything after the
-                                // key zeroed. This clears both the marker and the filler.
+                                // Only a header that carries the marker is cleared: the key, then
+                                // the marker and the filler.
+                                Array.Clear(decryptionData, 0, Properties.Settings.Default.EncryptionLength);
                                 Array.Clear(decryptionData, Properties.Settings.Default.EncryptionLength, Properties.Settings.Default.OptFileHeaderSize - Properties.Settings.Default.EncryptionLength);
                             }
+                            else
+                            {
+                                LogManager.Log(LoggingLevel.LOG_ERROR, string.Format("Media file '{0}' is not tagged", optFileName));
+                                result = false;
+                            }
+                        }
 
-                            // The header is written back in both cases, so an unmarked file still
-                            // loses its key bytes.
+                        if (result == true)
+                        {
+                            // Only a tagged header is written back.
                             filestream.Seek(0, SeekOrigin.Begin);
 
                             filestream.Write(decryptionData, 0, Properties.Settings.Default.OptFileHeaderSize);

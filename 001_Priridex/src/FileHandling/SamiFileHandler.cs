@@ -66,7 +66,9 @@ namespace Priridex.FileHandling
                                 break;
                         }
                     }
+                    filterKey.Close();
                 }
+                instanceKey.Close();
             }
             catch (Exception ex)
             {
@@ -125,6 +127,7 @@ namespace Priridex.FileHandling
                             break;
                     }
                 }
+                instanceKey.Close();
             }
             catch (Exception ex2)
             {

@@ -398,6 +398,7 @@ namespace Priridex.Settings
                             registryCollection[valueCount].ValueName, ex.Message));
                     }
                 }
+                appRoot.Close();
             }
         }
         
@@ -438,6 +439,7 @@ namespace Priridex.Settings
                 }
                 // Cleared whenever the branch opened, even if some values above failed to write.
                 dataChanged = false;
+                appRoot.Close();
             }
             if (!localMachine)
             {
@@ -560,6 +562,7 @@ namespace Priridex.Settings
                     LogManager.Log(LoggingLevel.LOG_ERROR,String.Format(LogMessages.RegistryWriteFailureException,
                         valueName, ex.Message));
                 }
+                appRoot.Close();
             }
             // The result of the LocalMachine write is discarded, so the return value reports the
             // CurrentUser write only.
@@ -604,15 +607,16 @@ namespace Priridex.Settings
                     mainRoot = Registry.LocalMachine;
                 }
 
-                String[] rootNames = mainRoot.GetSubKeyNames();
+                // In the LocalMachine pass, AppRegKeyName lies directly under the root, where Read
+                // finds it.
+                String[] rootNames = localMachine ? new String[] { String.Empty } : mainRoot.GetSubKeyNames();
                 foreach (String subRoot in rootNames)
                 {
-                    // In the LocalMachine pass, AppRegKeyName is tried under every top-level
-                    // subkey.
-                    String fullAppName = subRoot + "\\" + Properties.Settings.Default.AppRegKeyName;
+                    String fullAppName = (localMachine ? String.Empty : subRoot + "\\") + Properties.Settings.Default.AppRegKeyName;
                     RegistryKey appRoot = mainRoot.OpenSubKey(fullAppName, true);
                     if (appRoot != null)
                     {
+                        appRoot.Close();
                         try
                         {
                             // DeleteSubKey throws when the key has subkeys of its own. The error
@@ -701,7 +705,9 @@ namespace Priridex.Settings
                                 break;
                         }
                     }
+                    objKey.Close();
                 }
+                basekey.Close();
             }
             catch (Exception ex)
             {
@@ -757,6 +763,7 @@ namespace Priridex.Settings
                             break;
                     }
                 }
+                basekey.Close();
             }
             catch (Exception ex)
             {
@@ -806,6 +813,7 @@ namespace Priridex.Settings
                         }
                     }
                 }
+                appRoot.Close();
             }
             // Runs even when no branch could be opened.
             SetErrorLogging();

@@ -50,8 +50,8 @@ namespace Priridex.SystemServices
         {
             get
             {
-                // XP_64 is not in this list, so Is64Bit is false for it.
-                return (HostOS == HostOperatingSystem.SEVEN_64 ||
+                return (HostOS == HostOperatingSystem.XP_64 ||
+                    HostOS == HostOperatingSystem.SEVEN_64 ||
                     HostOS == HostOperatingSystem.EIGHT_64 ||
                     HostOS == HostOperatingSystem.VISTA_64 ||
                     HostOS == HostOperatingSystem.UNKNOWN_64);
@@ -86,9 +86,7 @@ namespace Priridex.SystemServices
         {
             bool isItX64 = false;
 
-            // Bitness is inferred only from these two folders on drive C. Both must exist, so
-            // Windows installed on another drive is treated as 32-bit.
-            if (Directory.Exists("C:\\Program Files (x86)") && Directory.Exists("C:\\Windows\\SysWOW64"))
+            if (Environment.Is64BitOperatingSystem)
                 isItX64 = true;
 
             HostOperatingSystem returnValue = HostOperatingSystem.UNKNOWN;
@@ -104,9 +102,11 @@ namespace Priridex.SystemServices
                         case 1:
                             returnValue = HostOperatingSystem.XP;
                             break;
-                        // Version 5.2 maps to XP_64 without consulting the folder check.
                         case 2:
-                            returnValue = HostOperatingSystem.XP_64;
+                            if (isItX64)
+                                returnValue = HostOperatingSystem.XP_64;
+                            else
+                                returnValue = HostOperatingSystem.XP;
                             break;
                     }
                     break;
@@ -134,11 +134,16 @@ namespace Priridex.SystemServices
                             else
                                 returnValue = HostOperatingSystem.EIGHT;
                             break;
+
+                        default:
+                            if (isItX64)
+                                returnValue = HostOperatingSystem.UNKNOWN_64;
+                            break;
                     }
                     break;
 
                 // Only major versions other than 5 and 6 reach this branch. An unmatched minor
-                // version under 5 or 6 stays UNKNOWN even on a 64-bit host.
+                // version under 5 stays UNKNOWN.
                 default:
                     if (isItX64)
                         returnValue = HostOperatingSystem.UNKNOWN_64;
