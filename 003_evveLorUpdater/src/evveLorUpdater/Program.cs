@@ -580,6 +580,7 @@ namespace evveLorUpdater
                 shellProcess.WaitForExit();
 
                 exitCode = shellProcess.ExitCode;
+                shellProcess.Close();
             }
             catch (Exception ex)
             {
