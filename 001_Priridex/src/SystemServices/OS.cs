@@ -84,10 +84,7 @@ namespace Priridex.SystemServices
         /// <returns>HostOperatingSystem Enum</returns>
         private static HostOperatingSystem GetOSVersion()
         {
-            bool isItX64 = false;
-
-            if (Environment.Is64BitOperatingSystem)
-                isItX64 = true;
+            bool isItX64 = Environment.Is64BitOperatingSystem;
 
             HostOperatingSystem returnValue = HostOperatingSystem.UNKNOWN;
 
