@@ -60,13 +60,12 @@ namespace evveLorUpdater
             try
             {
                 bool createdNew;
-                bool mutexCreated = true;
 
                 // Getting named Mutex to check for only one instance being active
-                appMutex = new Mutex(mutexCreated, CommonDefs.UpdaterAppMutexName, out createdNew);
+                appMutex = new Mutex(true, CommonDefs.UpdaterAppMutexName, out createdNew);
                 // createdNew is false when another process already holds a mutex with this name,
                 // so a second updater stops here without touching any files.
-                if (!mutexCreated || !createdNew)
+                if (!createdNew)
                 {
                     // App already running.
                     ShowUserMessage("Another instance of the updater is running.");
@@ -240,7 +239,7 @@ namespace evveLorUpdater
             {
                 // Uninstall runs after the copy so the source file has already been safely
                 // duplicated beside the updater.
-                success = RunUnIninstaller(updateMethod, UnInstallGUID);
+                success = RunUninstaller(updateMethod, UnInstallGUID);
                 if (!success)
                 {
                     updateCode = 3;
@@ -349,13 +348,13 @@ namespace evveLorUpdater
                     } // if
 
                     shutdownProcesses = Process.GetProcessesByName(ProcessName);
-                    foreach (Process process1 in shutdownProcesses)
+                    foreach (Process process in shutdownProcesses)
                     {
                         processFound = true;
                         LogInfo("  Waiting up to " + MaxSeconds + " seconds for '" + ProcessName + "' to close...");
                         // The timeout applies to each process in turn, so two instances may take
                         // up to twice MaxSeconds.
-                        if (!process1.WaitForExit(MaxSeconds * 1000))
+                        if (!process.WaitForExit(MaxSeconds * CommonDefs.T_SECOND))
                         {
                             LogInfo("  ERROR: " + ProcessName + " did not close in time");
                             operationSuccessful = false;
@@ -403,7 +402,7 @@ namespace evveLorUpdater
                 LogInfo("Copying application updater ...");
                 try
                 {
-                    System.IO.File.Copy(UpdateFileName, ActionFileName, true);
+                    File.Copy(UpdateFileName, ActionFileName, true);
 
                     operationSuccessful = true;
 
@@ -429,7 +428,7 @@ namespace evveLorUpdater
         /// Only the MSI route uninstalls, and only with a product code; every other route returns
         /// true without doing anything.
         /// </summary>
-        static private bool RunUnIninstaller(UpdateType UpdateMethod, string targetGUID)
+        static private bool RunUninstaller(UpdateType UpdateMethod, string targetGUID)
         {
             bool operationSuccessful = true;
 
@@ -460,7 +459,7 @@ namespace evveLorUpdater
             } // if
 
             return operationSuccessful;
-        } // RunUnIninstaller
+        } // RunUninstaller
 
 
         /// <summary>
@@ -528,7 +527,7 @@ namespace evveLorUpdater
                 operationSuccessful = (exCode == 0);
 
                 // Give it some relaxation
-                Thread.Sleep(waitSeconds * 1000);
+                Thread.Sleep(waitSeconds * CommonDefs.T_SECOND);
                 if (!operationSuccessful)
                 {
                     LogInfo("  ERROR: Problem performing update : Excode = " + exCode);
