@@ -11,7 +11,6 @@ using Priridex.SystemServices;
 using Priridex.FileHandling;
 using Priridex.MediaCaching;
 using Priridex.Properties;
-using Priridex;
 using ThreadState = System.Threading.ThreadState;
 
 namespace Priridex
@@ -233,7 +232,7 @@ namespace Priridex
 
             if (GetValidActivationCode())
             {
-                updateSchedulerThread = new System.Threading.Thread(myProg.UpdateScheduler);
+                updateSchedulerThread = new Thread(myProg.UpdateScheduler);
                 updateSchedulerThread.Start();
 
                 myProg.ServerRun();
@@ -285,7 +284,7 @@ namespace Priridex
                         strURL += SettingsManager.Settings.GetString(ConfigProperties.XMLDownloadURI);
 
                         // CMS_TIMEOUT is in seconds, while the wait settings below are in minutes.
-                        TimeSpan timeout = TimeSpan.FromSeconds((double)SettingsManager.Settings.GetInt(ConfigProperties.CmsAccessTimeout));
+                        TimeSpan timeout = TimeSpan.FromSeconds(SettingsManager.Settings.GetInt(ConfigProperties.CmsAccessTimeout));
                         string innerText = String.Empty;
                         Comm.CommResult gotDoc = comms.GetXmlDoc(strURL, timeout, ref innerText);
                         switch (gotDoc)
@@ -342,7 +341,7 @@ namespace Priridex
                         TimeSpan newTimeout = default(TimeSpan);
                         try
                         {
-                            minimumTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.MinRequestPeriod));
+                            minimumTimeout = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.MinRequestPeriod));
                             switch (resultType)
                             {
                                 case (int)ResultValue.RESULT_SUCCESS:          // Completed successfully
@@ -364,14 +363,14 @@ namespace Priridex
 
                                     break;
                                 case (int)ResultValue.RESULT_GET_LIST_ERROR:         // Error getting doc from CMS
-                                    newTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
+                                    newTimeout = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
                                     break;
                                 case (int)ResultValue.RESULT_PROCESS_LIST_ERROR:         // Error processing actions from doc
-                                    newTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
+                                    newTimeout = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
                                     LogManager.Log(LoggingLevel.LOG_ERROR, "Error when executing action list");
                                     break;
                                 case (int)ResultValue.RESULT_ACCOUNT_EXPIRED:         // Your account has expired
-                                    newTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
+                                    newTimeout = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
                                     LogManager.Log(LoggingLevel.LOG_ERROR, "Account expired");
                                     break;
                                 default:
@@ -418,7 +417,7 @@ namespace Priridex
                 if (GetBrowserStatus() == BrowserState.RUNNING && login == LoginSetting.LOGIN_INVALID)
                 {
                     // Sleep for a bit then try again to CMS
-                    TimeSpan newTimeout = TimeSpan.FromMinutes((double)SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
+                    TimeSpan newTimeout = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
                     newTimeout = CMSManager.CalculateCMSAccessWait(newTimeout, TimeSpan.FromMinutes(5));
                     LogManager.Log(LoggingLevel.LOG_INFO, "Waiting " + newTimeout.TotalMinutes + " minutes after invalid login");
                     DateTime invalidTimeout = DateTime.Now.Add(newTimeout);
@@ -503,7 +502,7 @@ namespace Priridex
                                 do
                                 {
                                     count--;
-                                    System.Threading.Thread.Sleep(TimeSpan.FromSeconds(1d / slice));
+                                    Thread.Sleep(TimeSpan.FromSeconds(1d / slice));
                                 } while (myBrowser == null && count > 0);
                             }
 
@@ -641,7 +640,7 @@ namespace Priridex
             {
                 // The age is counted from the last successful thread start. For example, a start
                 // at 08:00 with 24 hours gives 08:00 the next day.
-                DateTime mustRestartTime = browserThreadStartTime.AddHours((double)hoursToRestart);
+                DateTime mustRestartTime = browserThreadStartTime.AddHours(hoursToRestart);
 
                 DateTime nowTime = DateTime.Now;
                 if (nowTime.CompareTo(mustRestartTime) >= 0)
@@ -841,19 +840,18 @@ namespace Priridex
                 LogManager.Log(LoggingLevel.LOG_ERROR, String.Format(LogMessages.MutexReleaseFailureException, e.Message));
             }
             LogManager.Log(LoggingLevel.LOG_ALWAYS, "EvveLor exit");
-            System.Environment.Exit(0);
+            Environment.Exit(0);
         }
         private static bool GetValidActivationCode()
         {
             bool gotValidDetails = true;
-            // CheckRegistryActivationCode returns true when either activation value is missing, so
-            // this branch runs only when there is no code.
-            if (CheckRegistryActivationCode())
+            // Either activation value missing means there is no code yet.
+            if (IsActivationCodeMissing())
             {
                 Thread.Sleep(TimeSpan.FromSeconds(2));
                 Application.Run(new LoginDetails());
                 // The code is still missing after the login dialog, so the program exits.
-                if (CheckRegistryActivationCode())
+                if (IsActivationCodeMissing())
                 { // no login details - no point going on
                     LogManager.Log(LoggingLevel.LOG_ALWAYS, "No activation code was specified");
                     ExitApplication();
@@ -884,7 +882,7 @@ namespace Priridex
 
             return gotValidDetails;
         }
-        private static bool CheckRegistryActivationCode()
+        private static bool IsActivationCodeMissing()
         {
             return String.IsNullOrEmpty(SettingsManager.Settings.GetString(ConfigProperties.TemplateURI))
                 || String.IsNullOrEmpty(SettingsManager.Settings.GetString(ConfigProperties.XMLDownloadURI));
@@ -903,7 +901,7 @@ namespace Priridex
                 try
                 {
                     ThreadState brState = browserThread.ThreadState;
-                    brState &= ~(ThreadState.Background | ThreadState.Background);
+                    brState &= ~ThreadState.Background;
                     strState = " ";
                     if (brState == ThreadState.Running)
                     {
