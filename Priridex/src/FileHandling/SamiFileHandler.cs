@@ -41,19 +41,19 @@ namespace Priridex.FileHandling
                         switch (param)
                         {
                             case "FilterData":
-                                int m1 = 0;
+                                int merit = 0;
                                 byte[] data = (byte[])filterKey.GetValue(param);
 
                                 // Merit is the little-endian Int32 in bytes 4 to 7 of FilterData.
                                 // A value shorter than 8 bytes, or one that is not binary, throws,
                                 // and the whole method returns false.
-                                m1 = BitConverter.ToInt32(data, 4);
+                                merit = BitConverter.ToInt32(data, 4);
 
                                 // The highest merit starts at 0, so only positive merits are ever
                                 // recorded.
-                                if (m1 > highestMeritValue)
+                                if (merit > highestMeritValue)
                                 {
-                                    highestMeritValue = m1;
+                                    highestMeritValue = merit;
 
                                     LogManager.Log(LoggingLevel.LOG_INFO,
                                         "New highest merit: " +
@@ -92,31 +92,31 @@ namespace Priridex.FileHandling
                     switch (param)
                     {
                         case "FilterData":
-                            int m1 = 0;
+                            int merit = 0;
                             byte[] data = (byte[])instanceKey.GetValue(param);
 
-                            m1 = BitConverter.ToInt32(data, 4);
-                            if (m1 < highestMeritValue)
+                            merit = BitConverter.ToInt32(data, 4);
+                            if (merit < highestMeritValue)
                             {
                                 // GetBytes uses machine byte order, which is little-endian on
                                 // Windows and matches the read at offset 4. For example,
                                 // 0x00600001 becomes bytes 01 00 60 00.
-                                byte[] temp1 = BitConverter.GetBytes(highestMeritValue);
-                                string temp2 = BitConverter.ToString(data);
-                                temp2 = temp2.Replace("-", string.Empty);
+                                byte[] meritBytes = BitConverter.GetBytes(highestMeritValue);
+                                string hexValue = BitConverter.ToString(data);
+                                hexValue = hexValue.Replace("-", string.Empty);
                                 LogManager.Log(LoggingLevel.LOG_IMPORTANT,
-                                    "Old Value: " + temp2 +
+                                    "Old Value: " + hexValue +
                                     "\n-------------------------------------\n");
 
-                                data[4] = temp1[0];
-                                data[5] = temp1[1];
-                                data[6] = temp1[2];
-                                data[7] = temp1[3];
+                                data[4] = meritBytes[0];
+                                data[5] = meritBytes[1];
+                                data[6] = meritBytes[2];
+                                data[7] = meritBytes[3];
 
-                                temp2 = BitConverter.ToString(data);
-                                temp2 = temp2.Replace("-", string.Empty);
+                                hexValue = BitConverter.ToString(data);
+                                hexValue = hexValue.Replace("-", string.Empty);
                                 LogManager.Log(LoggingLevel.LOG_IMPORTANT,
-                                    "New Value" + temp2 +
+                                    "New Value" + hexValue +
                                     "\n-------------------------------------\n");
 
                                 // The write needs write access to the key under HKEY_CLASSES_ROOT.
@@ -129,10 +129,10 @@ namespace Priridex.FileHandling
                 }
                 instanceKey.Close();
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 LogManager.Log(LoggingLevel.LOG_ERROR,
-                    "Exception writing registry value: " + ex2.Message +
+                    "Exception writing registry value: " + ex.Message +
                     "\n Unable to apply subtitle fix (pt2)");
                 return false;
             }

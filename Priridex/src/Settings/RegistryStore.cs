@@ -741,9 +741,9 @@ namespace Priridex.Settings
                                 // Replace the 2nd index of the array.
                                 byte[] replaceValue = BitConverter.GetBytes(highestMerit);
                                 // Show the data as a string of hex numbers
-                                String dummyString = BitConverter.ToString(filterData);
-                                dummyString = dummyString.Replace("-", string.Empty);
-                                LogManager.Log(LoggingLevel.LOG_IMPORTANT,"Old Value: " + dummyString + "\n-------------------------------------\n");
+                                String hexValue = BitConverter.ToString(filterData);
+                                hexValue = hexValue.Replace("-", string.Empty);
+                                LogManager.Log(LoggingLevel.LOG_IMPORTANT,"Old Value: " + hexValue + "\n-------------------------------------\n");
 
                                 // Actually set the values
                                 filterData[4] = replaceValue[0];
@@ -752,9 +752,9 @@ namespace Priridex.Settings
                                 filterData[7] = replaceValue[3];
 
                                 // Show the revised value
-                                dummyString = BitConverter.ToString(filterData);
-                                dummyString = dummyString.Replace("-", string.Empty);
-                                LogManager.Log(LoggingLevel.LOG_IMPORTANT,"New Value" + dummyString + "\n-------------------------------------\n");
+                                hexValue = BitConverter.ToString(filterData);
+                                hexValue = hexValue.Replace("-", string.Empty);
+                                LogManager.Log(LoggingLevel.LOG_IMPORTANT,"New Value" + hexValue + "\n-------------------------------------\n");
 
                                 // Good stuff!
                                 basekey.SetValue(vname, filterData);
