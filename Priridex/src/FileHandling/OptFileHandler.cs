@@ -39,7 +39,7 @@ namespace Priridex.FileHandling
 
             if (ext.Equals(".OPT", StringComparison.InvariantCultureIgnoreCase))
             {
-                result = OptFileHandler.TagOptFile(tmpDir + filename);
+                result = TagOptFile(tmpDir + filename);
             }
 
             if (result == false)
@@ -67,12 +67,12 @@ namespace Priridex.FileHandling
 
             bool result = false;
 
-            string thisgroup = SettingsManager.Settings.GetString(ConfigProperties.EncryptionID);
-            result = OptFileHandler.TagFile(optFile, thisgroup);
-            if (String.IsNullOrEmpty(thisgroup) || !thisgroup.Equals(SettingsManager.Settings.GetString(ConfigProperties.EncryptionID)))
+            string encryptionId = SettingsManager.Settings.GetString(ConfigProperties.EncryptionID);
+            result = TagFile(optFile, encryptionId);
+            if (String.IsNullOrEmpty(encryptionId) || !encryptionId.Equals(SettingsManager.Settings.GetString(ConfigProperties.EncryptionID)))
             {
-                SettingsManager.Settings.SetProperty(ConfigProperties.EncryptionID, thisgroup);
-                LogManager.Log(LoggingLevel.LOG_IMPORTANT, "File '" + optFile + "' changed ecryption ID to '" + thisgroup + "'");
+                SettingsManager.Settings.SetProperty(ConfigProperties.EncryptionID, encryptionId);
+                LogManager.Log(LoggingLevel.LOG_IMPORTANT, "File '" + optFile + "' changed ecryption ID to '" + encryptionId + "'");
             }
             return result;
         }
@@ -110,7 +110,7 @@ namespace Priridex.FileHandling
                         if (fileOK == true)
                         {
                             filled = 0;
-                            while((filled < Properties.Settings.Default.OptFileHeaderSize) && (encryptionData[filled] == (byte) 0x00)) filled++;
+                            while((filled < Properties.Settings.Default.OptFileHeaderSize) && (encryptionData[filled] == 0x00)) filled++;
                             if (filled < Properties.Settings.Default.EncryptionLength)
                             {
                                 // The position is 1-based: it is the first non-zero byte.
@@ -146,8 +146,7 @@ namespace Priridex.FileHandling
                                 index++;
                             }
 
-                            ASCIIEncoding asen2 = new ASCIIEncoding();
-                            byte[] ocontent = asen2.GetBytes(Properties.Settings.Default.PriridexMarker);
+                            byte[] ocontent = asen.GetBytes(Properties.Settings.Default.PriridexMarker);
 
                             index = 0;
                             // The marker goes in straight after the key and overwrites the start
@@ -199,7 +198,7 @@ namespace Priridex.FileHandling
                     int index = 0;
                     byte[] decryptionData = new byte[Properties.Settings.Default.OptFileHeaderSize];
 
-                    using (System.IO.FileStream filestream = System.IO.File.Open(optFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite))
+                    using (FileStream filestream = File.Open(optFileName, FileMode.Open, FileAccess.ReadWrite))
                     {
                         index = filestream.Read(decryptionData, 0, Properties.Settings.Default.OptFileHeaderSize);
                         if (index != Properties.Settings.Default.OptFileHeaderSize)
@@ -265,12 +264,12 @@ namespace Priridex.FileHandling
         {
             bool result = true;
 
-            if (optFileName == null || string.IsNullOrEmpty(optFileName))
+            if (string.IsNullOrEmpty(optFileName))
             {
                 LogManager.Log(LoggingLevel.LOG_ERROR, string.Format("Cannot {0} media file (unknown)", modeText));
                 result = false;
             }
-            else if (!System.IO.File.Exists(optFileName))
+            else if (!File.Exists(optFileName))
             {
                 LogManager.Log(LoggingLevel.LOG_ERROR, string.Format("Cannot {0} media file '{1}' (not found)", modeText, optFileName));
                 result = false;
