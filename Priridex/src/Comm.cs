@@ -78,15 +78,15 @@ namespace Priridex
 
 			writer.WriteEndElement(); // end of LicenseDetails
 
-			Rectangle screens = Screen.PrimaryScreen.Bounds;
+			Rectangle screenBounds = Screen.PrimaryScreen.Bounds;
 			writer.WriteStartElement(CmsKeywords.ScreenResolution);
 
 			writer.WriteStartElement(CmsKeywords.Height); // Open 'Height'
-			writer.WriteString(screens.Height.ToString());
+			writer.WriteString(screenBounds.Height.ToString());
 
 			writer.WriteEndElement(); // End of Height element
 			writer.WriteStartElement(CmsKeywords.Width); // Open 'Width'
-			writer.WriteString(screens.Width.ToString());
+			writer.WriteString(screenBounds.Width.ToString());
 
 			writer.WriteEndElement(); // End of Width element
 
@@ -137,44 +137,40 @@ namespace Priridex
 					try
 					{
 						LogManager.Log(LoggingLevel.LOG_WARNING, "Uploading XML doc to CMS (HTTP POST)");
-						var credentials = new NetworkCredential(authUserName, authPassword, serverURL);
-						var cred = new CredentialCache();
-						cred.Add(new Uri(serverURL), "Basic", credentials);
-
 						byte[] credentialBuffer = new UTF8Encoding().GetBytes(authUserName + ":" + authPassword);
 						byte[] dataBuffer = new UTF8Encoding().GetBytes(sendData);
 
-						var m_request = (HttpWebRequest)WebRequest.Create(serverURL);
+						var request = (HttpWebRequest)WebRequest.Create(serverURL);
 
-						m_request.Method = "POST";
-						m_request.ContentType = "text/xml";
-						m_request.ContentLength = dataBuffer.Length;
-						m_request.Accept = "*/*";
-						m_request.Headers["Pragma"] = "no-cache";
+						request.Method = "POST";
+						request.ContentType = "text/xml";
+						request.ContentLength = dataBuffer.Length;
+						request.Accept = "*/*";
+						request.Headers["Pragma"] = "no-cache";
 
-						m_request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(credentialBuffer);
-						m_request.PreAuthenticate = true;
-						m_request.AuthenticationLevel = System.Net.Security.AuthenticationLevel.MutualAuthRequired;
+						request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(credentialBuffer);
+						request.PreAuthenticate = true;
+						request.AuthenticationLevel = System.Net.Security.AuthenticationLevel.MutualAuthRequired;
 
-						m_request.UseDefaultCredentials = false;
-						m_request.Credentials = new NetworkCredential(authUserName, authPassword, serverURL);
+						request.UseDefaultCredentials = false;
+						request.Credentials = new NetworkCredential(authUserName, authPassword, serverURL);
 
-						System.IO.Stream webStream = m_request.GetRequestStream();
+						Stream webStream = request.GetRequestStream();
 						webStream.Write(dataBuffer, 0, dataBuffer.Length);
 						webStream.Close();
 
-						var webResponse = (HttpWebResponse)m_request.GetResponse();
+						var webResponse = (HttpWebResponse)request.GetResponse();
 
 						if (webResponse.StatusCode == HttpStatusCode.OK)
 						{
 							File.Delete(MediaCacheManager.CacheXML); // sent: the cache report is done
 							if (webResponse.ContentLength > 0)
 							{
-								System.IO.Stream m_responseStream = webResponse.GetResponseStream();
+								Stream responseStream = webResponse.GetResponseStream();
 								byte[] receiveBuffer = new byte[webResponse.ContentLength];
 
 								for (int read = 0, got = 1; read < receiveBuffer.Length && got > 0; read += got)
-									got = m_responseStream.Read(receiveBuffer, read, receiveBuffer.Length - read);
+									got = responseStream.Read(receiveBuffer, read, receiveBuffer.Length - read);
 
 								string response = Encoding.UTF8.GetString(receiveBuffer);
 
