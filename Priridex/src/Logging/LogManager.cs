@@ -15,7 +15,7 @@ namespace Priridex.Logging
             {
                 // Levels below LOG_ERROR are raised to it, so once this is set, LOG_ERROR messages
                 // always pass the filter in Log.
-                if ((Int32)value < (Int32)LoggingLevel.LOG_ERROR)
+                if (value < LoggingLevel.LOG_ERROR)
                 {
                     LogManager.curLoggingLevel = LoggingLevel.LOG_ERROR;
                 }
@@ -30,7 +30,7 @@ namespace Priridex.Logging
             get { return LogManager.minLoggingLevel; }
             set
             {
-                if ((Int32)value < (Int32)LoggingLevel.LOG_ERROR)
+                if (value < LoggingLevel.LOG_ERROR)
                 {
                     LogManager.minLoggingLevel = LoggingLevel.LOG_ERROR;
                 }
@@ -62,7 +62,7 @@ namespace Priridex.Logging
             }
         }
 
-        private static void LogMessage(String sError)
+        private static void LogMessage(String message)
         {
             // Every failure is swallowed, so logging never throws into the caller.
             try
@@ -79,11 +79,11 @@ namespace Priridex.Logging
                     sw = new StreamWriter(Path.Combine(AppController.ApplicationFolder, AppController.RunningAppName+"_2.log"), true);
                 }
                 // Empty messages get no timestamp and are written as a blank line.
-                if (!String.IsNullOrEmpty(sError))
+                if (!String.IsNullOrEmpty(message))
                 {
-                    sError = DateTime.Now + " " + sError;
+                    message = DateTime.Now + " " + message;
                 }
-                sw.WriteLine(sError);
+                sw.WriteLine(message);
                 sw.Flush();
                 sw.Close();
             }
