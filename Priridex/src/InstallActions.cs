@@ -209,19 +209,19 @@ namespace Priridex
                         }
                 }
             } while (maxAttempts > 0);
-            var xmlValid = Program.LoginSetting.LOGIN_UNKNOWN;
+            var login = Program.LoginSetting.LOGIN_UNKNOWN;
             var report = "CMS did not reply to activation code validation request";
             if (commResult == Comm.CommResult.SUCCESS)
             {
                 ActionList.myList.Clear();
 
-                if (!XMLReaderManager.Instance.ReadActionList(docContent, ref xmlValid))
+                if (!XMLReaderManager.Instance.ReadActionList(docContent, ref login))
                 {
                     report = "Invalid CMS response to activation code validation request";
                 }
                 else
                 {
-                    switch (xmlValid)
+                    switch (login)
                     {
                         case Program.LoginSetting.LOGIN_EXPIRED:
                             report = "New activation code has expired"; break;
@@ -229,7 +229,7 @@ namespace Priridex
                             report = "New activation code is invalid"; break;
                         default:
                             {
-                                xmlValid = Program.LoginSetting.LOGIN_VALID; 
+                                login = Program.LoginSetting.LOGIN_VALID; 
                                 report = "New activation code is valid"; 
                                 break;
                             }
@@ -240,7 +240,7 @@ namespace Priridex
             }
             if (!string.IsNullOrEmpty(report))
                  LogManager.Log(LoggingLevel.LOG_ALWAYS, report);
-            return xmlValid;
+            return login;
         }
 
         private bool RegisterUnInstall(Comm comms)

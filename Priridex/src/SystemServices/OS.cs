@@ -18,7 +18,7 @@ namespace Priridex.SystemServices
             get
             {
                 // UNKNOWN doubles as the "not yet detected" marker. A host that detects as UNKNOWN
-                // is therefore re-detected, including the folder checks, on every access.
+                // is therefore re-detected on every access.
                 if (hostOS == HostOperatingSystem.UNKNOWN)
                     hostOS = GetOSVersion();
 
@@ -88,7 +88,6 @@ namespace Priridex.SystemServices
             HostOperatingSystem returnValue = HostOperatingSystem.UNKNOWN;
 
             OperatingSystem os = Environment.OSVersion;
-            Int32 buildNo = os.Version.Build;
 
             switch (os.Version.Major)
             {
