@@ -11,19 +11,19 @@ namespace Priridex.Controller
     {
         public static void UnlockSamiFiles()
         {
-            var epathName = System.Windows.Forms.Application.StartupPath + "\\smiFiles.list";
+            var listFile = System.Windows.Forms.Application.StartupPath + "\\smiFiles.list";
 
             try
             {
-                if (File.Exists(epathName))
-                    File.Delete(epathName);
+                if (File.Exists(listFile))
+                    File.Delete(listFile);
 
-                using (var writer = new StreamWriter(epathName, false))
+                using (var writer = new StreamWriter(listFile, false))
                 {
                     var fileNames = Directory.GetFiles(SettingsManager.Settings.GetString(ConfigProperties.MediaLocation), "*.smi");
-                    int ixfn = fileNames.Length;
-                    while (ixfn > 0)
-                        writer.WriteLine(fileNames[--ixfn]);
+                    int index = fileNames.Length;
+                    while (index > 0)
+                        writer.WriteLine(fileNames[--index]);
                     writer.Flush();
                 }
             }
@@ -32,8 +32,8 @@ namespace Priridex.Controller
                 LogManager.Log(LoggingLevel.LOG_ERROR, "Exception getting list of SAMI files : " + exception.Message);
             }
 
-            if (File.Exists(epathName))
-                Unlocker.UnlockObject(epathName, true);
+            if (File.Exists(listFile))
+                Unlocker.UnlockObject(listFile, true);
         }
     }
 }

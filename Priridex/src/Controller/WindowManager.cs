@@ -7,7 +7,7 @@ using Priridex.FileHandling;
 
 namespace Priridex.Controller
 {
-    public sealed class FileStructManager
+    public sealed class WindowManager
     {
         #region DllImports
         [DllImport("user32.dll", SetLastError = false)]
@@ -18,14 +18,14 @@ namespace Priridex.Controller
         public static extern bool ShowWindowAsync(IntPtr hWnd, int cmdShow);
         #endregion
 
-        const int WS_SHOWNORMAL = 1;
+        const int SW_SHOWNORMAL = 1;
 
         //evveLor singleton
-        public FileStructManager() { }
+        public WindowManager() { }
         //end singleton
 
-        private static FileStructManager instance = new FileStructManager();
-        public static FileStructManager Instance { get { return instance; } }
+        private static WindowManager instance = new WindowManager();
+        public static WindowManager Instance { get { return instance; } }
 
         // bring the current application window to the front of the applications - even the current app has focus ...
         // see http://support.microsoft.com/kb/111651
@@ -38,7 +38,7 @@ namespace Priridex.Controller
             // does not always work - need to send a ALT key to the process ...
             SystemParametersInfo(0x2001, 0, 0, 3);
 
-            ShowWindowAsync(myHandle, WS_SHOWNORMAL);
+            ShowWindowAsync(myHandle, SW_SHOWNORMAL);
             SetForegroundWindow(myHandle);
 
             SystemParametersInfo(0x2001, 200000, 200000, 3); 
@@ -47,7 +47,7 @@ namespace Priridex.Controller
 
         public void SetWindowNormal(IntPtr myHandle)
         {
-            ShowWindowAsync(myHandle, WS_SHOWNORMAL);
+            ShowWindowAsync(myHandle, SW_SHOWNORMAL);
             SetForegroundWindow(myHandle);
         }
     }
