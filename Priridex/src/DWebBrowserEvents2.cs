@@ -7,7 +7,7 @@ namespace Priridex
     [ComImport,
    Guid("34A715A0-6587-11D0-924A-0020AFC7AC4D"),
    InterfaceType(ComInterfaceType.InterfaceIsIDispatch),
-   System.Runtime.InteropServices.TypeLibType(System.Runtime.InteropServices.TypeLibTypeFlags.FHidden)]
+   TypeLibType(TypeLibTypeFlags.FHidden)]
     public interface DWebBrowserEvents2
     {
         //
