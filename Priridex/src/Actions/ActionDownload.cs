@@ -35,7 +35,7 @@ namespace Priridex.Actions
         public bool Run()
         {
             LogManager.Log(LoggingLevel.LOG_INFO, "Processing download of file '" + Filename + "'");
-            bool success = DownloadFile(Settings.SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
+            bool success = DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
             if (success)
             {
                 success = MoveFile(3, 1);
@@ -45,7 +45,7 @@ namespace Priridex.Actions
             if (success)
             {
                 // After the file is successfully moved, confirm it
-                success &= SendConfirmation(Settings.SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
+                success &= SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 
                 if (success)
                 {
@@ -68,7 +68,7 @@ namespace Priridex.Actions
 
         private bool ConvertSamiFiles(string path)
         {
-            FileInfo info = new System.IO.FileInfo(path);
+            FileInfo info = new FileInfo(path);
             bool success = true;
             if (info.Extension == ".smi")
             {
@@ -148,7 +148,7 @@ namespace Priridex.Actions
                         downloadSuccessful = false;
                         downloadCompleted = false;
 
-                        Uri accessUri = new System.Uri(this.AccessUrl);
+                        Uri accessUri = new Uri(this.AccessUrl);
                         WebClient webclient = new WebClient();
                         webclient.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadCompletedHandler);
                         webclient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(DownloadProgressChangedHandler);
@@ -158,7 +158,7 @@ namespace Priridex.Actions
                         // wait is for the event itself.
                         while ((!downloadCompleted) && (!Cancelled))
                         {
-                            System.Threading.Thread.Sleep(150);
+                            Thread.Sleep(150);
                             if (progressUpdateTimeout.CompareTo(DateTime.Now) <= 0)
                             {
                                 LogManager.Log(LoggingLevel.LOG_ERROR, Filename + " async download stalled");
@@ -196,9 +196,9 @@ namespace Priridex.Actions
                             // be automatically disposed of so the file can be moved.
                             using (FileStream fileStream = new FileStream(Path.Combine(TempPath,Filename), FileMode.Open, FileAccess.Read))
                             {
-                                using (System.Security.Cryptography.MD5 MD5 = new System.Security.Cryptography.MD5CryptoServiceProvider())
+                                using (System.Security.Cryptography.MD5 md5 = new System.Security.Cryptography.MD5CryptoServiceProvider())
                                 {
-                                    checksumBytes = MD5.ComputeHash(fileStream);
+                                    checksumBytes = md5.ComputeHash(fileStream);
                                 }
                             }
 
@@ -324,12 +324,12 @@ namespace Priridex.Actions
 
         private void SetProgressUpdateTimeout()
         {
-            progressUpdateTimeout = DateTime.Now.AddMinutes(Settings.SettingsManager.Settings.GetInt(ConfigProperties.DownloadProgressTimeout));
+            progressUpdateTimeout = DateTime.Now.AddMinutes(SettingsManager.Settings.GetInt(ConfigProperties.DownloadProgressTimeout));
         }
 
-        private void DownloadProgressChangedHandler(object sender, DownloadProgressChangedEventArgs ProgressArgs)
+        private void DownloadProgressChangedHandler(object sender, DownloadProgressChangedEventArgs progressArgs)
         {
-            LogManager.Log(LoggingLevel.LOG_DEBUG, Filename + " async download " + ProgressArgs.ProgressPercentage + "% completed event");
+            LogManager.Log(LoggingLevel.LOG_DEBUG, Filename + " async download " + progressArgs.ProgressPercentage + "% completed event");
             SetProgressUpdateTimeout();
         }
  

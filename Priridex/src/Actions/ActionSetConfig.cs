@@ -43,7 +43,7 @@ namespace Priridex.Actions
                 if (success)
                 {
                     // Send notification that the key has been updated
-                    success = SendConfirmation(Settings.SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
+                    success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
                 }
             }
 

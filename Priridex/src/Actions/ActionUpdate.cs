@@ -16,7 +16,7 @@ namespace Priridex.Actions
         public bool Run()
         {
             LogManager.Log(LoggingLevel.LOG_INFO, "Processing update download for '" + Filename + "'");
-            bool success = DownloadFile(Settings.SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
+            bool success = DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
             if (success)
             {
                 success = MoveFile(3, 1);
@@ -53,7 +53,7 @@ namespace Priridex.Actions
             // After the file is successfully moved, confirm it
             if (success && !Cancelled)
             {
-                success = SendConfirmation(Settings.SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
+                success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 
                 if (success)
                 {

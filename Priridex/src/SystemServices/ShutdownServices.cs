@@ -27,7 +27,7 @@ namespace Priridex.SystemServices
         public static bool HasSystemShutdownSinceLastCheck()
         {
             string marker = Path.Combine(Application.StartupPath, CheckMarkerFile);
-            DateTime systemStart = DateTime.Now.AddMilliseconds(-(double)unchecked((uint)Environment.TickCount));
+            DateTime systemStart = DateTime.Now.AddMilliseconds(-unchecked((uint)Environment.TickCount));
             bool result = File.Exists(marker) && File.GetLastWriteTime(marker) < systemStart;
 
             Files.CreateEmptyFile(CheckMarkerFile);
