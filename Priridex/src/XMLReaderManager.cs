@@ -353,19 +353,19 @@ namespace Priridex
                 xmlValidator.Close();
                 return true;
             }
-            catch (FileNotFoundException uex)
+            catch (FileNotFoundException ex)
             {
-                LogManager.Log(LoggingLevel.LOG_ERROR, defaultMessage + ": NotFound Error : " + xml + "\n " + uex.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, defaultMessage + ": NotFound Error : " + xml + "\n " + ex.Message);
                 return false;
             }
-            catch (XmlException ix)
+            catch (XmlException ex)
             {
-                LogManager.Log(LoggingLevel.LOG_ERROR, defaultMessage + ": Other Error: " + xml + "\n " + ix.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, defaultMessage + ": Other Error: " + xml + "\n " + ex.Message);
                 return false;
             }
-            catch (Exception ax)
+            catch (Exception ex)
             {
-                LogManager.Log(LoggingLevel.LOG_ERROR, defaultMessage + ": General Error: " + xml + "\n " + ax.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, defaultMessage + ": General Error: " + xml + "\n " + ex.Message);
                 return false;
             }
         }
