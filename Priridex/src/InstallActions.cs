@@ -337,7 +337,7 @@ namespace Priridex
         {
             var codecName = Path.Combine(AppController.ApplicationFolder, "Codec\\Xvid.exe");
 
-            Logging.LogManager.Log(LoggingLevel.LOG_ALWAYS, "Installing XVid Codec : " + codecName + " --mode unattended --unattendedmodeui minimal --decode_divx false --decode_3ivx false --decode_other false");
+            LogManager.Log(LoggingLevel.LOG_ALWAYS, "Installing XVid Codec : " + codecName + " --mode unattended --unattendedmodeui minimal --decode_divx false --decode_3ivx false --decode_other false");
             var startInfo = new ProcessStartInfo
             {
                 FileName = codecName,
@@ -355,7 +355,7 @@ namespace Priridex
             }
             catch (Exception exception)
             {
-                Logging.LogManager.Log(LoggingLevel.LOG_ALWAYS, "Codec installation exception : " + exception.Message);
+                LogManager.Log(LoggingLevel.LOG_ALWAYS, "Codec installation exception : " + exception.Message);
             }
         }
     }

@@ -51,7 +51,7 @@ namespace Priridex.UserContent {
         public static string VendorMediaManifestFile {
             get {
                 // return the manifest file for the information from the VM Directory
-                return Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "VmManifest.xml");
+                return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "VmManifest.xml");
             }
         }
 
@@ -127,7 +127,7 @@ namespace Priridex.UserContent {
 
                             logWriter.WriteLine(" - Dimensions: " + dimensions.Width.ToString() + "x" + dimensions.Height.ToString());
 
-                            Logging.LogManager.Log(LoggingLevel.LOG_DEBUG, "Found a video with extension: " + media.Extension);
+                            LogManager.Log(LoggingLevel.LOG_DEBUG, "Found a video with extension: " + media.Extension);
 
                             // only add if the dimensions are correct. video must fit within the 16:9 aspect ratio.
                             bool validVideo = VideoReader.IsAspectRatioValid(dimensions);
@@ -172,14 +172,14 @@ namespace Priridex.UserContent {
 
                                 xmlWriter.WriteEndElement(); // file
 
-                                Priridex.Logging.LogManager.Log(Logging.LoggingLevel.LOG_DEBUG, "Media added to Vendor Media Manifest: " + media.Name);
+                                LogManager.Log(LoggingLevel.LOG_DEBUG, "Media added to Vendor Media Manifest: " + media.Name);
 
                                 mediaPresent = true;
 
 
                             } else {
                                 logWriter.WriteLine(" - Aspect Ratio: Failure");
-                                Priridex.Logging.LogManager.Log(Logging.LoggingLevel.LOG_IMPORTANT, "Aspect Ratio Incorrect. 16:9 Required: " + media.FullName);
+                                LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Aspect Ratio Incorrect. 16:9 Required: " + media.FullName);
                             }
 
                         } else {
@@ -278,7 +278,7 @@ namespace Priridex.UserContent {
                         File.SetAttributes(VendorMediaManifestFile, FileAttributes.Hidden);
 
                     } catch (Exception exp) {
-                        Logging.LogManager.Log(Logging.LoggingLevel.LOG_IMPORTANT, "Unable to write VM Manifest File: " + exp.Message);
+                        LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Unable to write VM Manifest File: " + exp.Message);
                     }
                 }
             }
